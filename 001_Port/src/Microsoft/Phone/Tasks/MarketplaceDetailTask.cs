@@ -1,0 +1,12 @@
+#pragma warning disable IDE0130
+namespace Microsoft.Phone.Tasks;
+
+public sealed class MarketplaceDetailTask
+{
+    public MarketplaceContentType ContentType { get; set; }
+
+    /// <summary>
+    /// Store pages cannot open; this goes to the desktop fallback.
+    /// </summary>
+    public void Show() => Port.Bridge.DesktopPhoneFallback.MarketplaceUnavailable("MarketplaceDetailTask.Show()");
+}
