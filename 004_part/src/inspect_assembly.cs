@@ -81,6 +81,7 @@ if (args.Length == 2)
             Console.WriteLine($"  {Label(md, type.ResolutionScope)}: {md.GetString(type.Namespace)}.{md.GetString(type.Name)}");
     }
 }
+return 0;
 
 // Names the assembly or module a type reference resolves to. A nested type's scope is its
 // enclosing TypeReference, so recursion walks outward until it reaches an assembly or module. Any

@@ -45,7 +45,7 @@ internal static class AbiFixtureChecks
                 != target.Members("MutableRef", MemberReferenceKind.Method).Single().Signature,
                 "required modifier on readonly byref return");
             Require(target.Events().Any(e => e.Name == "Changed" &&
-                e.EventType.Contains("EventHandler`1") && e.Add == "add_Changed" && e.Remove == "remove_Changed"),
+                e.Handler.Contains("EventHandler`1") && e.Add == "add_Changed" && e.Remove == "remove_Changed"),
                 "event metadata and accessors");
             Require(md.TypeDefinitions.Any(h => n.Type(h) == "Abi.Fixtures.Box`1+Nested"), "nested generic type");
             var derived = md.TypeDefinitions.Single(h => n.Type(h) == "Abi.Fixtures.Derived");
