@@ -143,7 +143,7 @@ internal static class AbiCheck
                 accessorPairFound is false ? "Accessor signature exists, but matching event metadata is absent" :
                 inheritedMembers.Count == 0 ? "No target member with this name and kind" : "Target member name exists, but full signature differs";
             // Only the first 12 inherited candidates are written, to bound report size.
-            return new { token, parent, name, kind = kind.ToString(), signature, exactSig, category = arrayIntrinsic is true ? ".NET runtime" : status == "verified" ? parentResult.Category : status == "internal" ? "internal" : "unresolved", status, targetAssembly = arrayIntrinsic is true ? "System.Private.CoreLib" : match?.Assembly.Name, targetType = arrayIntrinsic is true ? parent : match?.Name, accessorPairFound, inheritedMembers = inheritedMembers.Take(12).ToArray(), reason,
+            return new { token, parent, name, kind = kind.ToString(), signature, exactSignature = exactSig, category = arrayIntrinsic is true ? ".NET runtime" : status == "verified" ? parentResult.Category : status == "internal" ? "internal" : "unresolved", status, targetAssembly = arrayIntrinsic is true ? "System.Private.CoreLib" : match?.Assembly.Name, targetType = arrayIntrinsic is true ? parent : match?.Name, accessorPairFound, inheritedMembers = inheritedMembers.Take(12).ToArray(), reason,
                 semanticStatus = signatureOnly ? "rewrite-required" : "signature-only",
                 proposedTarget = signatureOnly ? "Port.Bridge desktop save service" : status != "unresolved" ? null : arrayIntrinsic is false ? "runtime adaptation" : parentResult.ProposedTarget ?? (parentResult.Category == "FNA" ? "Port.Bridge or guarded rewrite" : "runtime adaptation") };
         }).ToArray();
@@ -245,14 +245,14 @@ internal static class AbiCheck
         var report = new
         {
             schemaVersion = 1, tool = bridgePath is null ? "abi_check 0.4.0" : "abi_check 0.5.0", supportedVersion = expected.GetProperty("id").GetString(),
-            inputs = new { dllSha256 = originalActual, inventorySha256 = Hash(File.ReadAllBytes(inventoryPath)), fnaSha256 = Hash(File.ReadAllBytes(fnaPath)), fnaSource = "FNA", bridgeSha256 = bridgePath is null ? null : Hash(File.ReadAllBytes(bridgePath)), targetRuntime = targetRuntime ?? RuntimeInformation.FrameworkDescription },
-            summary = new { assemblyRefs = assemblyRefs.Length, typeRefs = typeRefs.Length, memberRefs = memberRefs.Length, methodSpecs = methodSpecs.Length, events = events.Length, fields = fields.Length, properties = properties.Length,
+            input = new { dllSha256 = originalActual, inventorySha256 = Hash(File.ReadAllBytes(inventoryPath)), fnaSha256 = Hash(File.ReadAllBytes(fnaPath)), fnaSource = "FNA", bridgeSha256 = bridgePath is null ? null : Hash(File.ReadAllBytes(bridgePath)), targetRuntime = targetRuntime ?? RuntimeInformation.FrameworkDescription },
+            counts = new { assemblyRefs = assemblyRefs.Length, typeRefs = typeRefs.Length, memberRefs = memberRefs.Length, methodSpecs = methodSpecs.Length, events = events.Length, fields = fields.Length, properties = properties.Length,
               unresolvedTypeRefs = unresolvedTypes, unresolvedMemberRefs = unresolvedMembers, unresolvedVirtualSlots = unresolvedSlots, unresolvedInheritance, unresolvedMethodSpecs,
               semanticLimitations, plannedRewrites = plannedRewrites.Length },
             validation = unresolvedTypes + unresolvedMembers + unresolvedSlots + unresolvedInheritance + unresolvedMethodSpecs + semanticLimitations == 0 ? "pass" : "fail",
             runtimeProbes = runtimeAssemblies is null ? ProbeRuntimeBindings(inventory.GetProperty("assemblyRefs")) : Array.Empty<object>(),
             fileSystemProbe = new[] { new { memberReference = "System.IO.IsolatedStorage.IsolatedStorageFile::GetUserStoreForApplication", status = "Exact member exists, but desktop use requires a ClickOnce/Silverlight application identity; use an authored desktop save service", source = "https://learn.microsoft.com/en-us/dotnet/api/system.io.isolatedstorage.isolatedstoragefile.getuserstoreforapplication" } },
-              assemblyRefs, plannedRewrites, typeRefs, memberRefs, inheritance, virtualSlots, methodSpecs, events, fields, properties
+              assemblyRefs, plannedRewrites, types = typeRefs, members = memberRefs, inheritance, virtualSlots, methodSpecs, events, fields, properties
         };
         var output = JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }) + "\n";
         // The output is written as UTF-8 without a BOM, with a trailing newline, and its directory

@@ -230,9 +230,9 @@ internal static class EvidenceJson
         const int reportVersion = 1;
         string report = JsonSerializer.Serialize(new
         {
-            reportVersion,
-            id = version.GetProperty("id").GetString(),
-            payload = new { xapSha256 = expectedXap, dllSha256 = expectedPayload,
+            schemaVersion = reportVersion,
+            supportedVersion = version.GetProperty("id").GetString(),
+            input = new { xapSha256 = expectedXap, dllSha256 = expectedPayload,
                             dllBytes = payload.Length, source = args[0] == "--xap" ? "verified XAP" : "verified extracted DLL",
                             xapEntries = xapEntryCount, xapUncompressedBytes = xapBytes },
             assembly = new { name = md.GetString(asm.Name), version = asm.Version.ToString(),
@@ -241,9 +241,9 @@ internal static class EvidenceJson
                            assemblyReferences = refs.Length, typeReferences = typeRefs.Length,
                            memberReferences = memberRefs.Length, calls = calls.Count,
                            strings = resources.Count },
-            references = refs,
-            typeReferences = typeRefs,
-            memberReferences = memberRefs,
+            assemblyRefs = refs,
+            typeRefs,
+            memberRefs,
             inheritance = types,
             methodSlots = methods,
             directCalls = calls,

@@ -1,0 +1,1 @@
+return Port.Analysis.GameAnalysis.AbiCommand(args);
