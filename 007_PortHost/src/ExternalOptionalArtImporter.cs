@@ -5,7 +5,7 @@ namespace Port.Host;
 
 public sealed class ExternalOptionalArtImporter(string executable, string decoder, string fnaAssembly, string privateWorkspace) : IOptionalArtImporter
 {
-    public (string Kind, long Bytes) Preview(string kind, string path) => PinnedOptionalArtSource.Preview(kind, path);
+    public (string Name, long Bytes) Preview(string kind, string path) => PinnedOptionalArtSource.Preview(kind, path);
     public void Prepare(string kind, string path, string phoneRoot, string artRoot, Action<string>? progress, CancellationToken cancellationToken)
     {
         // Preview runs first so a source that fails its check throws before the tool starts.

@@ -4,7 +4,7 @@ public sealed record ArtImport(string Kind, string Path);
 /// <summary>
 /// Import choice: one phone package plus two art sources, one Normal and one Viking.
 /// </summary>
-public sealed record AssetImportSelection(string PhoneXap, ArtImport Normal, ArtImport Viking);
+public sealed record AssetImportSelection(string? PhoneXap, ArtImport? Normal, ArtImport? Viking);
 /// <summary>
 /// Byte figures let a caller compare estimated peak use with available space before importing.
 /// </summary>
@@ -13,8 +13,8 @@ public sealed record AssetImportPreview(
     long SourceBytes,
     long EstimatedPeakBytes,
     long AvailableBytes,
-    string NormalVersion,
-    string VikingVersion);
+    string? NormalVersion,
+    string? VikingVersion);
 public sealed record ActiveAssetSet(
     string Root,
     string DllPath,

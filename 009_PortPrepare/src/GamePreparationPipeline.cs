@@ -35,7 +35,7 @@ public static class GamePreparationPipeline
             evidence = Path.Combine(work, "evidence.json"),
             report = Path.Combine(work, "abi-report.json");
         stage?.Invoke("extract");
-        PreparationSummary extracted = PreparationEngine.Prepare(new PreparationRequest(xap, extract),
+        PreparationResult extracted = PreparationEngine.Prepare(new PreparationRequest(xap, extract),
             extractionProgress, cancellationToken);
         string original = Path.Combine(extracted.OutputDirectory, "original-xap"),
             originalDll = Path.Combine(original, "ZombiesWP7.dll");

@@ -70,7 +70,7 @@ public static partial class GameplayPatcher
 	/// the whole group runs ahead of the old body; the method must already have at least one
 	/// instruction.
 	/// </summary>
-	internal static void dd(MethodDefinition method, params Instruction[] instructions)
+	internal static void Prepend(MethodDefinition method, params Instruction[] instructions)
 	{
 		ILProcessor il = method.Body.GetILProcessor();
 		Mono.Cecil.Cil.Instruction start = method.Body.Instructions[0];

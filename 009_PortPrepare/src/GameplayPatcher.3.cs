@@ -4,6 +4,8 @@ using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
 using System.Security.Cryptography;
+using ModuleDefinition = Mono.Cecil.ModuleDefinition;
+using MethodDefinition = Mono.Cecil.MethodDefinition;
 
 namespace Port.Prepare;
 public static partial class GameplayPatcher

@@ -7,7 +7,7 @@ public sealed record PatchRecord(
     string Kind,
     string SourceSha256,
     string TargetSignature,
-    string ExpectedBodySha256,
+    string? ExpectedBodySha256,
     string NewTarget,
     string Postcondition);
 

@@ -18,8 +18,8 @@ public sealed class PersistentAssetStore(string assetDirectory,string saveDirect
         if(selection.Normal is not null and not {Kind:"i-maed-steam"or"i-maed-360"})throw new ArgumentException("Unsupported I MAED source kind.");
         if(selection.Viking is not null and not {Kind:"time-viking-360"})throw new ArgumentException("Unsupported Time Viking source kind.");
         if((selection.Normal is not null||selection.Viking is not null)&&optionalArt is null)throw new InvalidOperationException("This host has no optional art importer.");
-        var normal=selection.Normal is null?null:optionalArt!.Preview(selection.Normal.Kind,selection.Normal.Path);
-        var viking=selection.Viking is null?null:optionalArt!.Preview(selection.Viking.Kind,selection.Viking.Path);
+        var normal=selection.Normal is null?((string Name,long Bytes)?)null:optionalArt!.Preview(selection.Normal.Kind,selection.Normal.Path);
+        var viking=selection.Viking is null?((string Name,long Bytes)?)null:optionalArt!.Preview(selection.Viking.Kind,selection.Viking.Path);
         var oldBytes=manifest?.Files.Sum(file=>file.Bytes)??0;var selected=(phone?.XapBytes??0)+(normal?.Bytes??0)+(viking?.Bytes??0);
         // Peak-space estimate: twice the existing set, three times the unpacked phone size (or the
         // old set size when the phone is reused), and twice every selected source. For example,
@@ -30,7 +30,7 @@ public sealed class PersistentAssetStore(string assetDirectory,string saveDirect
         // the store root is not created yet.
         var existing=new DirectoryInfo(root);while(!existing.Exists&&existing.Parent is not null)existing=existing.Parent;
         var drive=new DriveInfo(existing.FullName);
-        return new(phone?.SupportedVersion??manifest!.PhoneVersion,selected,peak,drive.AvailableFreeSpace,normal?.Available,viking?.Available);
+        return new(phone?.SupportedVersion??manifest!.PhoneVersion,selected,peak,drive.AvailableFreeSpace,normal?.Name,viking?.Name);
     }
 
     public ActiveAssetSet? TryOpen()

@@ -18,8 +18,8 @@ public sealed record PreparationResult(string OutputDirectory, PackageIdentity I
 public interface IOptionalArtImporter
 {
     (string Name, long Bytes) Preview(string kind, string path);
-    void Prepare(string kind, string path, string phoneRoot, string artRoot, Action<string> progress, System.Threading.CancellationToken cancellationToken);
-    void Compose(string phoneRoot, string artRoot, Action<string> progress, System.Threading.CancellationToken cancellationToken);
+    void Prepare(string kind, string path, string phoneRoot, string artRoot, Action<string>? progress, System.Threading.CancellationToken cancellationToken);
+    void Compose(string phoneRoot, string artRoot, Action<string>? progress, System.Threading.CancellationToken cancellationToken);
 }
 
 public sealed class PreparationException(string message) : Exception(message);
