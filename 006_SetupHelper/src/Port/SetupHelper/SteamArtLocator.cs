@@ -23,6 +23,31 @@ internal static class SteamArtLocator
         "\"installdir\"\\s*\"(?<value>[^\"]+)\"", RegexOptions.IgnoreCase);
 
     /// <summary>
+    /// Returns the full path of the game's folder in the first Steam library whose app manifest
+    /// names it, or null. Without a given root the registered roots are searched.
+    /// </summary>
+    public static string? Find(string? steamRoot)
+    {
+        foreach (var root in steamRoot is null ? RegisteredRoots() : new[] { Path.GetFullPath(steamRoot) })
+        {
+            foreach (var library in Libraries(root))
+            {
+                // The legacy pattern also matches values that are not paths, such as app sizes keyed by app id.
+                if (!Path.IsPathRooted(library)) continue;
+                string text;
+                try { text = File.ReadAllText(Path.Combine(library, "steamapps", "appmanifest_" + AppId + ".acf")); }
+                catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
+                    { continue; }
+                var installDirectory = InstallDirectory.Match(text);
+                if (!ManifestAppId.IsMatch(text) || !installDirectory.Success) continue;
+                var game = Path.Combine(library, "steamapps", "common", installDirectory.Groups["value"].Value);
+                if (Directory.Exists(game)) return Path.GetFullPath(game);
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
     /// Steam install roots read from the registry. Per-user is checked before machine-wide.
     /// Unreadable keys are skipped, and duplicates are not removed.
     /// </summary>
