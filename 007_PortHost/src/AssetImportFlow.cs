@@ -5,7 +5,7 @@ namespace Port.Host;
 public sealed record ImportChoices(
     bool ReplacePhone,
     bool ReplaceNormal,
-    string NormalKind,
+    string? NormalKind,
     bool ReplaceViking);
 
 public sealed record AssetImportOutcome(ActiveAssetSet? Active, bool Changed);
@@ -22,32 +22,28 @@ public static class AssetImportFlow
         while (true)
         {
             var choices = await view.ChooseAsync(active is not null, cancellationToken);
-            // With an install and nothing chosen, return unchanged without opening the picker.
-            if (active is not null && !choices.ReplacePhone && !choices.ReplaceNormal && !choices.ReplaceViking)
+            // With a cancelled choice or nothing chosen, return unchanged without opening the picker.
+            if (choices is null || !choices.ReplacePhone && !choices.ReplaceNormal && !choices.ReplaceViking)
             {
                 return new(active, false);
             }
 
-            // When an install exists and the set being replaced is present, the discard must be
-            // confirmed first. Phone takes precedence, then Viking unless Normal is chosen.
-            if (active is not null && (choices.ReplacePhone ? active.Phone : !choices.ReplaceNormal ? active.Viking : active.Normal) is not null)
+            // Each chosen source is picked in turn: the phone package, then each art kind. A
+            // cancelled pick leaves the active set as it was, yet the outcome still reports
+            // Changed as true.
+            string? phone = null, normal = null, viking = null;
+            if (choices.ReplacePhone && (phone = await picker.PickGamePackageAsync(cancellationToken)) is null
+                || choices.ReplaceNormal && (normal = await picker.PickOptionalArtAsync(choices.NormalKind!, cancellationToken)) is null
+                || choices.ReplaceViking && (viking = await picker.PickOptionalArtAsync("time-viking-360", cancellationToken)) is null)
             {
-                AssetImportPreview discarded;
-                if (choices.ReplacePhone) discarded = active.Preview(active.Phone!.SelectedKind);
-                else if (!choices.ReplaceNormal) discarded = active.Preview(active.Viking!.SelectedKind);
-                else discarded = active.Preview(choices.NormalKind, active.DifferentTier, active.NormalRoot);
-                // A declined confirmation goes back to the choice screen rather than importing.
-                if (!await view.ConfirmAsync(discarded, cancellationToken)) continue;
+                return new(active, true);
             }
 
-            if (choices.ReplacePhone || choices.ReplaceNormal || choices.ReplaceViking)
-            {
-                var sourcePath = await picker.PickGamePackageAsync(cancellationToken);
-                // A cancelled pick leaves the active set as it was, yet the outcome still reports
-                // Changed as true.
-                if (sourcePath is not null)
-                    active = await store.ImportAsync(new AssetImportSelection(sourcePath, choices.ReplacePhone, choices.ReplaceNormal, choices.NormalKind, choices.ReplaceViking), view.Progress, cancellationToken);
-            }
+            var selection = new AssetImportSelection(phone, normal is null ? null : new(choices.NormalKind!, normal), viking is null ? null : new("time-viking-360", viking));
+            // When an install exists, its replacement must be confirmed first. A declined
+            // confirmation goes back to the choice screen rather than importing.
+            if (active is not null && !await view.ConfirmAsync(store.Preview(selection), cancellationToken)) continue;
+            active = store.Import(selection, view.Progress, cancellationToken);
             return new(active, true);
         }
     }

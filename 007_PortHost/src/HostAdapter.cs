@@ -33,7 +33,7 @@ public interface IAssetImportView
     /// hasValidInstall tells the view whether an installed set already exists, so choosing nothing
     /// can mean keeping it.
     /// </summary>
-    Task<ImportChoices> ChooseAsync(bool hasValidInstall, CancellationToken cancellationToken);
+    Task<ImportChoices?> ChooseAsync(bool hasValidInstall, CancellationToken cancellationToken);
     Task<bool> ConfirmAsync(Port.Prepare.AssetImportPreview preview, CancellationToken cancellationToken);
     void Progress(string stage); void Error(string message);
 }
