@@ -1,6 +1,8 @@
 #pragma warning disable IDE0130
 namespace Microsoft.Phone.Tasks;
 
+public enum MarketplaceContentType { Applications = 1, Music = 2 }
+
 public sealed class MarketplaceDetailTask
 {
     public MarketplaceContentType ContentType { get; set; }

@@ -22,6 +22,8 @@ public sealed class GameUpdateRequiredException : Exception
     public GameUpdateRequiredException() : base("The original phone service requested an update.") { }
 }
 
+public enum MessageBoxIcon { None, Error, Warning, Alert }
+
 public static class Guide
 {
     private static bool screenSaverEnabled = true;
@@ -117,6 +119,8 @@ public sealed class SignedInGamerCollection : ReadOnlyCollection<SignedInGamer>
     /// </summary>
     public SignedInGamer this[PlayerIndex player] => player == PlayerIndex.One ? base[0] : throw new ArgumentOutOfRangeException(nameof(player));
 }
+
+public enum LeaderboardKey { BestScoreLifeTime, BestScoreRecent, BestTimeLifeTime, BestTimeRecent }
 
 public readonly struct LeaderboardIdentity
 {
