@@ -3,11 +3,6 @@ using Port.SetupHelper;
 
 namespace Port.Tests.Setup;
 
-// The helper's Main writes to the process console, so these run alone.
-[CollectionDefinition("SetupConsole", DisableParallelization = true)]
-public class SetupConsole { }
-
-[Collection("SetupConsole")]
 public class SetupHelperTests
 {
     private static (int Code, string Output) Run(params string[] args)
