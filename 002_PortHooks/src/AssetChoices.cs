@@ -96,4 +96,55 @@ public static partial class AssetChoices
         { Console.Error.WriteLine("ART_PREFERENCES_UNAVAILABLE " + cause.Message); return new(1, null, null, null); }
     }
     private static bool Valid(string? value) => value is null or "original" or "imported";
+    /// <summary>
+    /// The --art-normal override decides first, then the kind the store's normal-source.json
+    /// names, then the current.json markers, the 360 folder before the Steam one.
+    /// </summary>
+    private static string SelectNormalSource()
+    {
+        if (normalOverride is { } requested) return requested;
+        try
+        {
+            var descriptor = Path.Combine(Store, "normal-source.json");
+            if (File.Exists(descriptor))
+            {
+                using var document = JsonDocument.Parse(File.ReadAllText(descriptor));
+                var kind = document.RootElement.GetProperty("kind").GetString();
+                if (kind == "i-maed-360") return "360";
+                if (kind == "i-maed-steam") return "steam";
+            }
+        }
+        catch (Exception cause) when (cause is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException or KeyNotFoundException)
+        { Console.Error.WriteLine("ART_NORMAL_SOURCE_UNREADABLE " + cause.Message); }
+        return File.Exists(Path.Combine(Store, "i-maed-360", "current.json")) ? "360" : File.Exists(Path.Combine(Store, "i-maed-steam", "current.json")) ? "steam" : "original";
+    }
+    /// <summary>
+    /// Flips the wanted art of one group (normal, viking or endless), saves the choice and drops
+    /// that group's temporary override so the saved choice takes effect. Returns the group's reason
+    /// when the art it now wants is unavailable, otherwise "".
+    /// </summary>
+    public static string Toggle(string group)
+    {
+        var wanted = group switch
+        {
+            "normal" => !Wants(preferences.Normal, normalOverride, normalConfigured),
+            "viking" => !Wants(preferences.Viking, vikingOverride, vikingConfigured),
+            "endless" => !Wants(preferences.Endless, endlessOverride, endlessConfigured),
+            _ => throw new ArgumentException("Unknown art group " + group + ".", nameof(group))
+        };
+        var choice = wanted ? "imported" : "original";
+        if (group == "normal") { preferences = preferences with { Normal = choice }; normalOverride = null; }
+        else if (group == "viking") { preferences = preferences with { Viking = choice }; vikingOverride = null; }
+        else { preferences = preferences with { Endless = choice }; endlessOverride = null; }
+        try
+        {
+            Directory.CreateDirectory(DesktopStorage.SaveDirectory);
+            File.WriteAllText(Path.Combine(DesktopStorage.SaveDirectory, "assets.json"), JsonSerializer.Serialize(preferences) + "\n");
+        }
+        catch (Exception cause) when (cause is IOException or UnauthorizedAccessException)
+        { Console.Error.WriteLine("ART_PREFERENCES_UNSAVED " + cause.Message); }
+        Refresh();
+        var (available, reason) = group switch { "normal" => (normalAvailable, normalReason), "viking" => (vikingAvailable, vikingReason), _ => (endlessAvailable, endlessReason) };
+        return wanted && !available ? reason : "";
+    }
 }

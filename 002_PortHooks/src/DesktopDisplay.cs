@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -1516,6 +1517,32 @@ public static partial class DesktopDisplay
     }
 
     /// <summary>
+    /// Reads back what Save writes, laid over the current preferences: the first-launch warning and
+    /// the setup helper write only some keys, so a missing or null key keeps its default. An
+    /// unreadable file, or a mode or size that Apply would reject, keeps the current preferences.
+    /// </summary>
+    private static DisplayPreferences Load()
+    {
+        try
+        {
+            var path = Path.Combine(DesktopStorage.SaveDirectory, "display.json");
+            if (!File.Exists(path)) return preferences;
+            if (JsonNode.Parse(File.ReadAllText(path)) is not JsonObject saved) throw new JsonException("display.json is not an object.");
+            var merged = JsonSerializer.SerializeToNode(preferences)!.AsObject();
+            foreach (var (key, value) in saved)
+                if (value is not null) merged[key] = value.DeepClone();
+            var loaded = merged.Deserialize<DisplayPreferences>()!;
+            if (Valid(loaded.Width, loaded.Height) && loaded.Mode is "Windowed" or "Borderless" or "Fullscreen") return loaded;
+            Console.Error.WriteLine($"DISPLAY_PREFERENCES_REJECTED mode={loaded.Mode} size={loaded.Width}x{loaded.Height}");
+        }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or JsonException)
+        {
+            Console.Error.WriteLine("DISPLAY_PREFERENCES_UNAVAILABLE " + failure.GetType().Name + ": " + failure.Message);
+        }
+        return preferences;
+    }
+
+    /// <summary>
     /// Without an explicit choice, the safe area is on for mobile and off elsewhere.
     /// </summary>
     public static bool SafeAreaEnabled => preferences.SafeArea ?? mobile;
@@ -1666,6 +1693,21 @@ public static partial class DesktopDisplay
         if (!force && Vector2.DistanceSquared(point, actual) < 1e-6f) return;
         itemLocationField.SetValue(item, point);
         itemTiltField!.SetValue(item, point);
+    }
+
+    /// <summary>
+    /// Runs at the start of every MenuLevel.Update, so items a level created or swapped in since
+    /// the last CenterMenuItems pass get the same fixed-row layout. Scrolling and custom-mapper
+    /// levels are only shifted by the offset change, which CenterMenuItems has already applied.
+    /// </summary>
+    public static void LayoutMenuLevel(object level)
+    {
+        if (menuLevels is null || itemsField is null || itemLocationField is null || itemTiltField is null) return;
+        if ((bool)level.GetType().GetField("scrolling", Fields)!.GetValue(level)! ||
+            (bool)level.GetType().GetField("isCustomMapper", Fields)!.GetValue(level)! ||
+            itemsField.GetValue(level) is not Array items) return;
+        foreach (var item in items)
+            if (item is not null && ((Vector2)itemLocationField.GetValue(item)!).X > -900) LayoutFixedItem(item);
     }
 
     public static float MenuItemBottom(float original) =>

@@ -612,7 +612,7 @@ public static class DesktopInput
     /// <summary>
     /// Before Configure, or with no state, mode reads as 0.
     /// </summary>
-    private static int ReadMode() => (int?)modeField?.GetValue(null) ?? 0;
+    internal static int ReadMode() => (int?)modeField?.GetValue(null) ?? 0;
     /// <summary>
     /// Modes 3, 5 and 7 are play.
     /// </summary>
@@ -649,7 +649,7 @@ public static class DesktopInput
     private sealed class Contact
     {
         // Each contact keeps one stable touch id for the whole press, so the
-        // first sample is reported as Pressed before any Moving sample follows.
+        // first sample is reported as Pressed before any Moved sample follows.
         private readonly int id; private bool down; private Vector2 previous, start; private int frames;
         /// <summary>
         /// The id is fixed for the lifetime of the contact.
@@ -663,8 +663,8 @@ public static class DesktopInput
             {
                 // A relative stick takes its first press from its visible origin.
                 if (!down && pressOrigin is Vector2 origin) position = origin;
-                output.Add(new(id, down ? TouchLocationState.Moving : TouchLocationState.Pressed,
-                    position, down ? TouchLocationState.Moving : TouchLocationState.Invalid, previous));
+                output.Add(new(id, down ? TouchLocationState.Moved : TouchLocationState.Pressed,
+                    position, down ? TouchLocationState.Moved : TouchLocationState.Invalid, previous));
                 if (!down) { start = position; frames = 0; }
                 down = true; previous = position; frames++;
             }
@@ -672,7 +672,7 @@ public static class DesktopInput
             {
                 // A release is reported at the last pressed position.
                 output.Add(new(id, TouchLocationState.Released, previous,
-                    TouchLocationState.Moving, previous));
+                    TouchLocationState.Moved, previous));
                 // A tap must also be short and must not have moved far.
                 if (tapQueue is not null && frames <= 30 && Vector2.DistanceSquared(start, previous) <= 225)
                     tapQueue.Enqueue(Tap(previous));

@@ -333,6 +333,34 @@ public static class DesktopPictures
         mapper.GetType().GetMethod("Click", InstanceFields)!.Invoke(mapper, [text]);
         return true;
     }
+    /// <summary>
+    /// Guard at the start of CustomMapper.Click. The photo labels that TryClickPhotoAction sends
+    /// through Click are handled here and return true, which skips the game's Click; any other text
+    /// returns false. Remove Photo deletes the current photo's copy from the picture folder and
+    /// reloads the list.
+    /// </summary>
+    public static bool HandleMapperClick(object mapper, string text)
+    {
+        if (photoMapper != mapper || PhotoSelectionRequested == null || text is not ("Choose Photos" or "Add Photos" or "Remove Photo")) return false;
+        if (text != "Remove Photo") { RequestPhotos(mapper); return true; }
+        var custom = mapper.GetType().Assembly.GetType("ZombiesWP7.Game1", true)!.GetField("custom", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
+        var sources = (IList)custom.GetType().GetField("srcImages", InstanceFields)!.GetValue(custom)!;
+        int curPic = (int)mapper.GetType().GetField("curPic", InstanceFields)!.GetValue(mapper)!;
+        if (curPic < 0 || curPic >= sources.Count || pictureFolder == null) return true;
+        string id = (string)sources[curPic]!.GetType().GetField("ID", InstanceFields)!.GetValue(sources[curPic])!;
+        // Only copies inside the picture folder are deleted, never a photo in a folder the player
+        // pointed at.
+        if (!SourceFiles.TryGetValue(id, out string? file) || !file.StartsWith(Path.TrimEndingDirectorySeparator(pictureFolder) + Path.DirectorySeparatorChar, StringComparison.Ordinal)) return true;
+        try
+        {
+            File.Delete(file);
+            if (Import(custom, pictureFolder)) DesktopStorage.ReapplyCustom(custom);
+            LayoutMapper(mapper); SetPhotoInfo(mapper, "Removed the photo.");
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        { Trace.TraceWarning("Creator photo removal failed: " + exception.Message); SetPhotoInfo(mapper, "Could not remove the photo. Please try again."); }
+        return true;
+    }
     private static void RequestPhotos(object mapper)
     {
         try
