@@ -18,7 +18,7 @@ internal sealed class LinuxGameHostAdapter : IGameHostAdapter {
 
 	public void ConfigureStorage(HostPaths paths) {
 		DesktopStorage.Configure(paths.SaveDirectory);
-		DesktopPictures.Configure(paths.PictureDirectory, importEnabled: false);
+		DesktopPictures.Configure(paths.PictureDirectory, managePhotos: false);
 		// The picker blocks the calling thread until zenity exits and returns at most 256 paths.
 		DesktopPictures.PhotoSelectionRequested = () => new LinuxPhotoPicker()
 			.PickPhotosAsync(256, CancellationToken.None)

@@ -14,7 +14,7 @@ internal sealed class LinuxImportView(bool optionalArt) : IGameFilePicker, IAsse
 			// zenity exits with 1 for both Cancel and the extra button, so the extra button's
 			// label is passed to tell them apart.
 			string? answer = await Dialog(CancellationToken.None, changeChoice, new[] { "--question", "--default-cancel",
-				"--icon=dialog-warning", "--no-markup", "--width=480",
+				"--no-markup", "--width=480",
 				"--title=Flashing lights warning", "--text=" + message, "--ok-label=" + ok,
 				"--cancel-label=Quit", "--extra-button=" + changeChoice });
 			// null means Quit; empty output means OK and keeps the current setting; the extra

@@ -24,7 +24,7 @@ internal sealed class WindowsGameHostAdapter : IGameHostAdapter
 
     public void ConfigureWindow(object game)
     {
-        DesktopDisplay.Configure((Game)game, startFullscreen: false);
+        DesktopDisplay.Configure((Game)game, mobile: false);
     }
 
     public void ConfigureInput(object game)
