@@ -123,7 +123,7 @@ internal static class AbiCheck
                     if (match is not null) break;
                 }
             bool? accessorPairFound = kind == MemberReferenceKind.Method && (name.StartsWith("add_", StringComparison.Ordinal) || name.StartsWith("remove_", StringComparison.Ordinal))
-                ? match?.Events().Any(e => (name.StartsWith("add_", StringComparison.Ordinal) ? e.Add : e.Remove) == name && e.Name == name[4..])
+                ? match?.Events().Any(e => (name.StartsWith("add_", StringComparison.Ordinal) ? e.Add : e.Remove) == name && e.Name == name[(name.IndexOf('_') + 1)..])
                 : null;
             // Precedence matters: array intrinsic checks win, then internal parents, then a
             // signature match. For add_/remove_ accessors, a match also needs accessorPairFound to
