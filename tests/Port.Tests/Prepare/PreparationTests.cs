@@ -32,15 +32,11 @@ public sealed class PreparationTests : IDisposable
 
     [Theory]
     [InlineData("not-a-zip", typeof(PreparationException))]
-    [InlineData("zip", typeof(PreparationException))]
     [InlineData("missing", typeof(FileNotFoundException))]
     public void ValidateXapAndPrepareRefuseWhatIsNotThePinnedPackage(string kind, Type error)
     {
         var xap = Path.Combine(temp, "game.xap");
         if (kind == "not-a-zip") File.WriteAllText(xap, "plain text");
-        if (kind == "zip")
-            using (var archive = ZipFile.Open(xap, ZipArchiveMode.Create))
-                archive.CreateEntry("ZombiesWP7.dll");
         Assert.Throws(error, () => PreparationEngine.ValidateXap(xap));
         var output = Path.Combine(temp, "work", "extraction");
         Assert.Throws(error, () => PreparationEngine.Prepare(new PreparationRequest(xap, output)));

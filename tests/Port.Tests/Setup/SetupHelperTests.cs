@@ -45,7 +45,7 @@ public class SetupHelperTests
         Assert.False(Directory.Exists(saves));
         Assert.Equal(0, Run("set-initial-flashing", "--enabled", "true", "--save-dir", saves).Code);
         var display = Path.Combine(saves, "display.json");
-        Assert.Contains("\"ReduceFlashing\":true", File.ReadAllText(display));
+        Assert.True(Port.Prepare.FirstLaunchWarning.InitialReduceFlashing(saves));
         File.WriteAllText(display, "{}");
         Assert.Equal(0, Run("set-initial-flashing", "--enabled", "true", "--save-dir", saves).Code);
         Assert.Equal("{}", File.ReadAllText(display));
