@@ -216,14 +216,14 @@ public static class IlRewriter
                 var target = targetReferences[retarget.TargetAssembly];
                 // Only references whose scope differs from the target in name, version, culture or
                 // public key token are changed and recorded. A reference already pointing at the
-                // target produces no patch.
+                // target produces no patch, but still takes the target's reference as its scope.
                 if (!SameAssembly(type.Scope, target))
                 {
                     changedTypeTokens.Add(retarget.Token);
                     patches.Add(new PatchRecord("type-reference", sourceHash, $"0x{retarget.Token:X8} {retarget.Source}",
                         null, retarget.TargetAssembly + ":" + retarget.Source, "scope equals target assembly"));
-                    type.Scope = target;
                 }
+                type.Scope = target;
             }
             using (var original = new PEReader(File.OpenRead(source)))
             {

@@ -104,4 +104,24 @@ public sealed class PreparationTests : IDisposable
                 step => { if (step.CompletedFiles == 1) { cancel.Cancel(); cancel.Token.ThrowIfCancellationRequested(); } }, cancel.Token));
         Assert.Empty(Directory.GetFileSystemEntries(temp));
     }
+
+    [Fact]
+    public void RewriteKeepsTheScopeOfAReferenceThatAlreadyNamesItsTarget()
+    {
+        // The fixture assembly already references the runtime's own identities, so no scope changes.
+        var source = typeof(Abi.Fixtures.Derived).Assembly.Location;
+        var runtime = Path.GetDirectoryName(typeof(object).Assembly.Location)!;
+        RewritePlan plan;
+        using (var module = Mono.Cecil.ModuleDefinition.ReadModule(source))
+        {
+            var types = module.GetTypeReferences().Select(t => new TypeRetarget(t.MetadataToken.ToInt32(), t.FullName, t.Scope.Name, t.Scope.Name)).ToArray();
+            plan = new(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(source))).ToLowerInvariant(), types,
+                module.GetMemberReferences().Select(m => new MemberAnchor(m.MetadataToken.ToInt32(), "", m.Name, "")).ToArray(),
+                types.Select(t => t.TargetAssembly).Distinct().ToDictionary(name => name, name => Path.Combine(runtime, name + ".dll")), "fixture");
+        }
+        var result = IlRewriter.Rewrite(source, Path.Combine(temp, "private", "prepared", "game"), plan, Path.Combine(temp, "private", "prepared"));
+        using var prepared = Mono.Cecil.ModuleDefinition.ReadModule(Path.Combine(result.OutputDirectory, "ZombiesWP7.dll"));
+        Assert.Equal(plan.TargetAssemblies.Keys.Order(StringComparer.Ordinal), prepared.AssemblyReferences.Select(a => a.Name));
+        Assert.DoesNotContain("type-reference", File.ReadAllText(Path.Combine(result.OutputDirectory, "patch-manifest.json")));
+    }
 }
