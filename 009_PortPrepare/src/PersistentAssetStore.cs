@@ -135,7 +135,7 @@ public sealed class PersistentAssetStore(string assetDirectory,string saveDirect
             // A set that fails verification after the move is removed and the backup is restored,
             // so the last good set stays active.
             try{set=Verify(Active);}catch{DeleteTree(Active);if(Directory.Exists(Previous))Directory.Move(Previous,Active);throw;}
-            activated=true;BestEffortDelete(Previous);return set;
+            activated=true;return set;
         }
         finally
         {
