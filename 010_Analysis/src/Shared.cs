@@ -27,11 +27,11 @@ internal sealed class TargetCatalog : IDisposable
         // Only one exact assembly version is accepted, so signatures compare against a fixed
         // surface.
         if (fna.Name != "FNA" || fna.Reader.GetAssemblyDefinition().Version.ToString() != "26.11.0.0")
-            throw new InvalidDataException("Target is not the pinned FNA 26.11 managed assembly");
+        { Dispose(); throw new InvalidDataException("Target is not the pinned FNA 26.11 managed assembly"); }
         if (bridgePath is not null)
         {
             Add(bridgePath, "Port.Bridge");
-            if (assemblies[1].Name != "Port.Bridge") throw new InvalidDataException("Bridge target is not Port.Bridge");
+            if (assemblies[1].Name != "Port.Bridge") { Dispose(); throw new InvalidDataException("Bridge target is not Port.Bridge"); }
         }
         // An explicit runtime list takes precedence over the host's trusted platform list.
         // Removing duplicates and sorting ordinally makes the load order, and so the order of
