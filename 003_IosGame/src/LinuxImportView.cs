@@ -119,7 +119,8 @@ internal sealed class LinuxImportView(bool optionalArt) : IGameFilePicker, IAsse
 		// Both streams are read before waiting so a full pipe cannot stall zenity.
 		var output = process.StandardOutput.ReadToEndAsync(token);
 		var error = process.StandardError.ReadToEndAsync(token);
-		await process.WaitForExitAsync(token);
+		// A cancelled wait closes the dialog, so no window stays open behind it.
+		try { await process.WaitForExitAsync(token); } catch (OperationCanceledException) { process.Kill(); throw; }
 		string value = (await output).TrimEnd('\r', '\n');
 		if (process.ExitCode == 0) return value;
 		// Exit code 1 is Cancel unless the output equals the extra button label; any other code

@@ -9,7 +9,8 @@ internal sealed class LinuxPhotoPicker : IGamePhotoPicker {
 		using var process = Process.Start(info) ?? throw new IOException("Could not open the Linux photo picker.");
 		var output = process.StandardOutput.ReadToEndAsync(cancellationToken);
 		var error = process.StandardError.ReadToEndAsync(cancellationToken);
-		await process.WaitForExitAsync(cancellationToken);
+		// A cancelled wait closes the picker, so no window stays open behind it.
+		try { await process.WaitForExitAsync(cancellationToken); } catch (OperationCanceledException) { process.Kill(); throw; }
 		// Cancel returns an empty list instead of throwing.
 		if (process.ExitCode == 1) return [];
 		if (process.ExitCode != 0) throw new IOException("Linux photo picker failed: " + (await error).Trim());

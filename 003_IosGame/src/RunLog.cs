@@ -116,7 +116,7 @@ internal sealed class RunLog : IDisposable {
         public override void Write(ReadOnlySpan<char> buffer) {
             if (truncated || buffer.IsEmpty) return;
             int length = Encoding.GetByteCount(buffer);
-            if (length <= remaining) { writer.Write(buffer); remaining -= length; return; }
+            if (length <= remaining - Encoding.GetByteCount(Marker)) { writer.Write(buffer); remaining -= length; return; }
             // Room for the marker is reserved first. The largest prefix that fits is then found by
             // binary search on encoded byte count, so a multi-byte character is never split.
             long available = Math.Max(0, remaining - Encoding.GetByteCount(Marker));
