@@ -204,10 +204,11 @@ internal static class OptionalArt
         foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
         using var process = System.Diagnostics.Process.Start(startInfo)
             ?? throw new IOException("Could not start optional art importer.");
-        // Stdout is read fully before stderr. A child that fills the stderr pipe first could block
-        // here.
+        // Stderr is read alongside stdout, so a child that fills the stderr pipe first cannot
+        // block here.
+        var errorRead = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
-        var error = process.StandardError.ReadToEnd();
+        var error = errorRead.GetAwaiter().GetResult();
         process.WaitForExit();
         if (process.ExitCode != 0)
             throw new InvalidDataException("Optional art import failed: " + error.Trim());
