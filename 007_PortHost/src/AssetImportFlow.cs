@@ -29,14 +29,13 @@ public static class AssetImportFlow
             }
 
             // Each chosen source is picked in turn: the phone package, then each art kind. A
-            // cancelled pick leaves the active set as it was, yet the outcome still reports
-            // Changed as true.
+            // cancelled pick leaves the active set as it was and reports it unchanged.
             string? phone = null, normal = null, viking = null;
             if (choices.ReplacePhone && (phone = await picker.PickGamePackageAsync(cancellationToken)) is null
                 || choices.ReplaceNormal && (normal = await picker.PickOptionalArtAsync(choices.NormalKind!, cancellationToken)) is null
                 || choices.ReplaceViking && (viking = await picker.PickOptionalArtAsync("time-viking-360", cancellationToken)) is null)
             {
-                return new(active, true);
+                return new(active, false);
             }
 
             var selection = new AssetImportSelection(phone, normal is null ? null : new(choices.NormalKind!, normal), viking is null ? null : new("time-viking-360", viking));

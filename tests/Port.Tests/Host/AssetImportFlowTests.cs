@@ -26,12 +26,12 @@ public sealed class AssetImportFlowTests : IDisposable
     }
 
     [Fact]
-    public async Task CancelledPickLeavesTheStoreAndReportsChanged()
+    public async Task CancelledPickLeavesTheStoreAndReportsItUnchanged()
     {
         ui.Choices.Enqueue(new(false, true, "i-maed-360", true));
         ui.Picks.Enqueue(Path.Combine(temp, "normal.pkg"));
         ui.Picks.Enqueue(null);
-        Assert.Equal(new AssetImportOutcome(null, true), await AssetImportFlow.RunAsync(Store(), ui, ui));
+        Assert.Equal(new AssetImportOutcome(null, false), await AssetImportFlow.RunAsync(Store(), ui, ui));
         Assert.Equal(["art i-maed-360", "art time-viking-360"], ui.Log);
         Assert.False(Directory.Exists(Path.Combine(temp, "assets")));
     }
