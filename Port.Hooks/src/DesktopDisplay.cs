@@ -611,21 +611,21 @@ public static partial class DesktopDisplay
         // position, because mobile shows a subset in another order.
         displayItems = Array.CreateInstance(item, DisplayRows.Length);
         var displayText = new[] { "M0DE", "RES0LUTI0N", "VSYNC", "R3DUCE FLASH1NG", "SAFE AREA", "ASSETS", "BACK", "AUTO R0TATE" };
-        var yPositions = mobile ? new[] { -60f, 40f, -45f, -50f, 35f, -55f, 10f, 30f } : new[] { -60f, 40f, -45f, 50f, -35f, 55f, -10f, 30f };
+        var xOffsets = mobile ? new[] { -60f, 40f, -45f, -50f, 35f, -55f, 10f, 30f } : new[] { -60f, 40f, -45f, 50f, -35f, 55f, -10f, 30f };
         for (var i = 0; i < DisplayRows.Length; i++)
         {
             // The first argument of NewItem is the y position; these values step down the page one
             // row per index.
-            var xOffset = mobile ? 95 + i * 31 : 95 + i * 28;
-            displayItems.SetValue(NewItem(displayText[DisplayRows[i]], xOffset, yPositions[DisplayRows[i]], 0.7f), i);
+            var y = mobile ? 95 + i * 31 : 95 + i * 28;
+            displayItems.SetValue(NewItem(displayText[DisplayRows[i]], y, xOffsets[DisplayRows[i]], 0.7f), i);
         }
         // Asset items start as "BACK" placeholders and RefreshLabels gives them their real texts.
         // Because AssetLabels.Length is read once here, the number of rows is fixed at attach
         // time.
         assetItems = Array.CreateInstance(item, AssetLabels.Length);
-        var assetY = new[] { -35f, 35f, -25f, 30f, -15f };
+        var assetXOffsets = new[] { -35f, 35f, -25f, 30f, -15f };
         for (var i = 0; i < assetItems.Length; i++)
-            assetItems.SetValue(NewItem("BACK", 75 + i * 45, assetY[i], 0.7f), i);
+            assetItems.SetValue(NewItem("BACK", 75 + i * 45, assetXOffsets[i], 0.7f), i);
         settingsMenu = settings;
         previousInfos = null; editing = -1; captureInput = false;
         ShowSettingsPage();
