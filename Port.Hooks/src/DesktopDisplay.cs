@@ -43,8 +43,8 @@ public static partial class DesktopDisplay
     private static (int Width, int Height) sceneSize = (LogicalWidth, LogicalHeight);
     private static SpriteBatch? batch;
     private static Texture2D? overlayPixel;
-    private static MethodInfo? drawArrowText;
-    private static object? arrowCenter;
+    private static MethodInfo? drawAlignedText;
+    private static object? centerAlignment;
     private static FieldInfo? viewportField;
     private static FieldInfo? gameFontField;
     private static FieldInfo? gamerNameField;
@@ -212,8 +212,8 @@ public static partial class DesktopDisplay
         }
         Begin(sprite, SpriteSortMode.Deferred, BlendState.AlphaBlend);
         sprite.Draw(overlayPixel, new Rectangle(0, 0, sceneSize.Width, sceneSize.Height), Color.Black * (0.95f * alpha));
-        drawArrowText!.Invoke(null, [sprite, "ach1evements", new Vector2(sceneSize.Width / 2f, list.Margin.Y + 25), 6.5f,
-            Color.White * alpha, arrowCenter!]);
+        drawAlignedText!.Invoke(null, [sprite, "ach1evements", new Vector2(sceneSize.Width / 2f, list.Margin.Y + 25), 6.5f,
+            Color.White * alpha, centerAlignment!]);
         sprite.End();
 
         var previousScissor = device.ScissorRectangle;
@@ -441,11 +441,11 @@ public static partial class DesktopDisplay
         var textType = assembly.GetType("IMAK3Z0MB1EGAEM.Text", true)!;
         // Selects the six-argument text overload that takes a string and an alignment enum. Single
         // throws if none or several match.
-        drawArrowText = textType.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+        drawAlignedText = textType.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
             .Single(method => method.Name == "DrawString" && method.GetParameters().Length == 6 &&
                 method.GetParameters()[1].ParameterType == typeof(string) &&
                 method.GetParameters()[5].ParameterType.IsEnum);
-        arrowCenter = Enum.Parse(drawArrowText.GetParameters()[5].ParameterType, "Center");
+        centerAlignment = Enum.Parse(drawAlignedText.GetParameters()[5].ParameterType, "Center");
         viewportField = runningGame.GetType().GetField("VIEWPORT", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
             ?? throw new MissingFieldException("Game1.VIEWPORT");
         gameFontField = runningGame.GetType().GetField("arial", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
@@ -1217,8 +1217,8 @@ public static partial class DesktopDisplay
                 wave -= spacing;
                 var brightness = (spacing - MathF.Abs(wave)) * 4;
                 var position = SceneSize * new Vector2(0.05f - wave * 0.1f, 0.9f);
-                drawArrowText!.Invoke(null, [batch, "<", position, mobile ? 2.5f : 2f,
-                    new Color(brightness, brightness, brightness, 1), arrowCenter!]);
+                drawAlignedText!.Invoke(null, [batch, "<", position, mobile ? 2.5f : 2f,
+                    new Color(brightness, brightness, brightness, 1), centerAlignment!]);
             }
             batch.End();
         }
