@@ -1318,8 +1318,8 @@ public static partial class DesktopDisplay
         // client.
         if (client.Width <= 0 || client.Height <= 0 || x < 0 || y < 0 || x >= client.Width || y >= client.Height) return null;
         var presentation = Presentation(client.Width, client.Height, canvas);
-        var scene = (new Vector2(x, y) - presentation.Origin) / presentation.Scale;
-        return scene.X >= 0 && scene.Y >= 0 && scene.X < canvas.Width && scene.Y < canvas.Height ? scene : null;
+        var point = (new Vector2(x, y) - presentation.Origin) / presentation.Scale;
+        return point.X >= 0 && point.Y >= 0 && point.X < canvas.Width && point.Y < canvas.Height ? point : null;
     }
 
     /// <summary>
