@@ -64,7 +64,7 @@ public static partial class DesktopDisplay
     private static float? landscapeCameraZoom;
     private static int portraitCameraMode;
     private static (int Width, int Height) desktopSize;
-    private static DisplayPreferences preferences = new("Fullscreen", 600, 360);
+    private static DisplayPreferences preferences = new("Fullscreen", LogicalWidth, LogicalHeight);
     private static object? settingsMenu;
     private static FieldInfo? itemsField;
     private static FieldInfo? titleField;
