@@ -1461,18 +1461,18 @@ public static partial class DesktopDisplay
             graphics.IsFullScreen = requested.Mode == "Fullscreen";
             graphics.SynchronizeWithVerticalRetrace = requested.VSync;
             var drawable = MobileDrawableSize() is { } pixels ? (Width: pixels.X, Height: pixels.Y) : desktopSize;
-            var safe = ResolveResolution(requested.Auto, requested.Width, requested.Height,
+            var resolved = ResolveResolution(requested.Auto, requested.Width, requested.Height,
                 drawable.Width, drawable.Height);
             // Only windowed mode uses the resolved size. Borderless and fullscreen take the
             // drawable or desktop size, and the scene still renders at the resolved size inside
             // it.
-            graphics.PreferredBackBufferWidth = requested.Mode == "Windowed" ? safe.Width : drawable.Width;
-            graphics.PreferredBackBufferHeight = requested.Mode == "Windowed" ? safe.Height : drawable.Height;
+            graphics.PreferredBackBufferWidth = requested.Mode == "Windowed" ? resolved.Width : drawable.Width;
+            graphics.PreferredBackBufferHeight = requested.Mode == "Windowed" ? resolved.Height : drawable.Height;
             graphics.ApplyChanges();
             preferences = requested;
             SyncSceneSize();
             if (save) Save();
-            Console.WriteLine($"DISPLAY_APPLIED mode={requested.Mode} resolution={safe.Width}x{safe.Height} auto={requested.Auto} backbuffer={graphics.GraphicsDevice.PresentationParameters.BackBufferWidth}x{graphics.GraphicsDevice.PresentationParameters.BackBufferHeight}");
+            Console.WriteLine($"DISPLAY_APPLIED mode={requested.Mode} resolution={resolved.Width}x{resolved.Height} auto={requested.Auto} backbuffer={graphics.GraphicsDevice.PresentationParameters.BackBufferWidth}x{graphics.GraphicsDevice.PresentationParameters.BackBufferHeight}");
         }
         catch (Exception failure)
         {
