@@ -40,12 +40,12 @@ public static class DesktopPhoneFallback
             return null;
         }
 
-        var type = (uint)(buttons.Count switch
+        var type = buttons.Count switch
         {
             1 => 0x00000000u, // MB_OK
             2 => 0x00000004u, // MB_YESNO
             _ => 0x00000003u, // MB_YESNOCANCEL
-        });
+        };
 
         // Index 0 is the box's default focus; 1 or 2 shifted left by 8 gives 0x100 or 0x200, the
         // second or third button.
