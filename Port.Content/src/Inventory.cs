@@ -34,19 +34,19 @@ public static class ContentInventory
             if (extension == ".xnb")
             {
                 using var input = File.OpenRead(file);
-                using var reader0 = new BinaryReader(input);
-                if (reader0.ReadByte() != 'X' || reader0.ReadByte() != 'N' || reader0.ReadByte() != 'B')
+                using var xnb = new BinaryReader(input);
+                if (xnb.ReadByte() != 'X' || xnb.ReadByte() != 'N' || xnb.ReadByte() != 'B')
                     throw new InvalidDataException("Invalid XNB magic: " + rel);
-                platform = (char)reader0.ReadByte(); version = reader0.ReadByte(); flags = reader0.ReadByte();
+                platform = (char)xnb.ReadByte(); version = xnb.ReadByte(); flags = xnb.ReadByte();
                 // The declared length must equal the whole file size, so a truncated or padded
                 // file is rejected.
-                var declaredLength = reader0.ReadInt32();
+                var declaredLength = xnb.ReadInt32();
                 if (declaredLength != input.Length) throw new InvalidDataException("Invalid XNB length: " + rel);
                 // Bit 0x80 marks compression; the reader name cannot be read from compressed data.
                 if ((flags & 0x80) != 0) throw new InvalidDataException("Compressed XNB requires separate inspection: " + rel);
-                var readerCount = Read7BitInt(reader0);
+                var readerCount = Read7BitInt(xnb);
                 if (readerCount is < 1 or > 32) throw new InvalidDataException("Invalid XNB reader count: " + rel);
-                reader = reader0.ReadString();
+                reader = xnb.ReadString();
             }
             // The file is reopened so the hash covers every byte from offset zero.
             using var opened = File.OpenRead(file);
