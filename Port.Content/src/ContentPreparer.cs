@@ -188,12 +188,12 @@ input.ReadExactly(page);
 // Byte 4 is the stream version, which must be 0, and bit 2 of byte 5 marks the beginning of the
 // stream. Byte 26 is the segment count.
 if (!page[..4].SequenceEqual("OggS"u8) || page[4] != 0 || (page[5] & 2) == 0 || page[26] == 0) throw new InvalidDataException("Converted music is not an Ogg beginning-of-stream page: " + path);
-var heads = new byte[page[26]];
-input.ReadExactly(heads);
+var segmentTable = new byte[page[26]];
+input.ReadExactly(segmentTable);
 // The first lacing value is the length of the first packet; the checks below read up to byte 15,
 // so it must be at least 16 bytes.
-if (heads[0] < 16) throw new InvalidDataException("Converted music lacks a Vorbis identification packet: " + path);
-var packet = new byte[heads[0]];
+if (segmentTable[0] < 16) throw new InvalidDataException("Converted music lacks a Vorbis identification packet: " + path);
+var packet = new byte[segmentTable[0]];
 input.ReadExactly(packet);
 if (!packet.AsSpan(0, 7).SequenceEqual("\x01vorbis"u8) || packet[11] != 2 || BinaryPrimitives.ReadInt32LittleEndian(packet.AsSpan(12, 4)) != 44_100)
 throw new InvalidDataException("Converted music must be stereo 44.1 kHz Ogg Vorbis: " + path);
