@@ -72,7 +72,7 @@ public static partial class AssetChoices
     /// saved value falls back to whether a current.json marks the mode as configured, so installing
     /// an import enables it by default.
     /// </summary>
-    private static bool Wants(string? saved, string? temporary, bool available) => temporary is { } mode ? mode != "original" : saved switch { "original" => false, "imported" => true, _ => available };
+    private static bool Wants(string? saved, string? temporary, bool configured) => temporary is { } mode ? mode != "original" : saved switch { "original" => false, "imported" => true, _ => configured };
     private static void Apply()
     {
         // The renderer receives the selected kind ("steam" or another) for the normal mode, while
