@@ -124,8 +124,8 @@ public static class DesktopInput
         MethodInfo vikingScreen = ScreenMethod(TypeOf(assembly, "Viking_x86.VScroll"));
         vikingOrigin = () =>
         {
-            object? game = vgame.GetValue(null);
-            object? characterManager = game is null ? null : manager.GetValue(game);
+            object? vikingGame = vgame.GetValue(null);
+            object? characterManager = vikingGame is null ? null : manager.GetValue(vikingGame);
             return ScreenPosition(characterManager is null ? null : (characters.GetValue(characterManager) as Array)?.GetValue(0), characterLoc, vikingScreen);
         };
         // Vibration is read from the player's settings each time it is asked. A missing profile or
@@ -322,8 +322,8 @@ public static class DesktopInput
         else carouselAnimating = false;
         // Mouse hover is used only after the mouse was the last input, and only once the level is
         // at least 90% visible.
-        int hover = cursorSource == CursorSource.Mouse && inside && windowPoint is Vector2 pointer2 && frontLevel is not null &&
-            (float)menuLevelAlphaField!.GetValue(frontLevel)! > 0.9F ? HoveredItem(items, pointer2) : -1;
+        int hover = cursorSource == CursorSource.Mouse && inside && windowPoint is Vector2 menuPointer && frontLevel is not null &&
+            (float)menuLevelAlphaField!.GetValue(frontLevel)! > 0.9F ? HoveredItem(items, menuPointer) : -1;
         if (cursorSource == CursorSource.Mouse && frontLevel is not null)
         {
             focusedItem = hover >= 0 ? items[hover].Item : null;
