@@ -98,9 +98,9 @@ internal static class SystemScreenKeyboard
                 Console.Error.WriteLine("SCREEN_KEYBOARD_UNAVAILABLE no installed desktop keyboard");
             }
         }
-        catch (Exception current) when (current is Win32Exception or IOException or InvalidOperationException)
+        catch (Exception exception) when (exception is Win32Exception or IOException or InvalidOperationException)
         {
-            Console.Error.WriteLine($"SCREEN_KEYBOARD_FAILED {current.GetType().Name}: {current.Message}");
+            Console.Error.WriteLine($"SCREEN_KEYBOARD_FAILED {exception.GetType().Name}: {exception.Message}");
         }
         return null;
     }
