@@ -280,8 +280,8 @@ public static class DesktopPictures
     private static Array LayoutPhotoActions(object mapper, Array? items, int count, float scale)
     {
         var type = mapper.GetType(); var baseType = type.BaseType!;
-        var input = baseType.GetField("item", InstanceFields)!.FieldType.GetElementType()!;
-        float offset = DesktopDisplay.SceneSize.X / (2f * scale);
+        var itemType = baseType.GetField("item", InstanceFields)!.FieldType.GetElementType()!;
+        float centerX = DesktopDisplay.SceneSize.X / (2f * scale);
         bool portrait = DesktopDisplay.SceneSize.Y > DesktopDisplay.SceneSize.X;
         float y = portrait ? DesktopDisplay.SceneSize.Y * .2f / scale : 85;
         // Items are rebuilt only when the mapper, its item array or the photo count changes,
@@ -292,12 +292,12 @@ public static class DesktopPictures
             // previous, next and use items, and only the buttons from index 3 on are placed here.
             string[] labels = count == 0 ? ["Choose Photos"] :
                 managePhotos ? ["<", ">", "use", "Add Photos", "Remove Photo"] : ["<", ">", "use", "Add Photos"];
-            items = Array.CreateInstance(input, labels.Length);
+            items = Array.CreateInstance(itemType, labels.Length);
             for (int index = 0; index < labels.Length; index++)
             {
                 object item = index == 2 && count > 0
-                    ? Activator.CreateInstance(input, labels[index], Vector2.Zero, 0.8f, 1)!
-                    : Activator.CreateInstance(input, labels[index], Vector2.Zero, index < 2 && count > 0 ? 1f : 0.55f)!;
+                    ? Activator.CreateInstance(itemType, labels[index], Vector2.Zero, 0.8f, 1)!
+                    : Activator.CreateInstance(itemType, labels[index], Vector2.Zero, index < 2 && count > 0 ? 1f : 0.55f)!;
                 items.SetValue(item, index);
             }
             baseType.GetField("item", InstanceFields)!.SetValue(mapper, items);
@@ -311,11 +311,11 @@ public static class DesktopPictures
         // positions here.
         for (int index = count == 0 ? 0 : 3; index < items!.Length; index++)
         {
-            var position = count == 0 ? new Vector2(offset, DesktopDisplay.SceneSize.Y * .45f / scale) :
-                new Vector2(offset + (managePhotos ? (index == 3 ? -100 : 100) : 0), y);
+            var position = count == 0 ? new Vector2(centerX, DesktopDisplay.SceneSize.Y * .45f / scale) :
+                new Vector2(centerX + (managePhotos ? (index == 3 ? -100 : 100) : 0), y);
             var item = items.GetValue(index)!;
-            input.GetField("loc", InstanceFields)!.SetValue(item, position);
-            input.GetField("tiltLoc", InstanceFields)!.SetValue(item, position);
+            itemType.GetField("loc", InstanceFields)!.SetValue(item, position);
+            itemType.GetField("tiltLoc", InstanceFields)!.SetValue(item, position);
         }
         return items;
     }
@@ -451,9 +451,9 @@ public static class DesktopPictures
         float scale = (float)gameType.GetField("MENUSCALE", all)!.GetValue(null)!;
         if (SetSliderSize(mapper, position)) return true;
         var center = (Vector2)type.GetField("orig", InstanceFields)!.GetValue(mapper)! * scale;
-        float radius = Math.Max(texture.Width, texture.Height) / 100f;
+        float pixelsPerUnit = Math.Max(texture.Width, texture.Height) / 100f;
         // The hit box is half the picture drawn at 1.5 times its unit size, hence the 0.75.
-        float x = texture.Width / radius * .75f * scale, y = texture.Height / radius * .75f * scale;
+        float x = texture.Width / pixelsPerUnit * .75f * scale, y = texture.Height / pixelsPerUnit * .75f * scale;
         if (MathF.Abs(position.X - center.X) > x || MathF.Abs(position.Y - center.Y) > y) return false;
         if (!(bool)custom.GetType().GetMethod("GetSrcEnabled", InstanceFields)!.Invoke(custom, [curPic])!)
         {
@@ -465,7 +465,7 @@ public static class DesktopPictures
         // The click offset from the picture center is turned back into units through the same 1.5
         // draw scale, then laid over the picture center.
         var delta = (position - center) / (1.5f * scale);
-        var bounds = new Vector2(texture.Width / radius, texture.Height / radius);
+        var bounds = new Vector2(texture.Width / pixelsPerUnit, texture.Height / pixelsPerUnit);
         var point = Vector2.Clamp(bounds / 2 + delta, Vector2.Zero, bounds);
         image.GetType().GetField("point", InstanceFields)!.SetValue(image, point);
         custom.GetType().GetMethod("ProcessCustom", InstanceFields)!.Invoke(custom, [curPic]);
