@@ -85,7 +85,6 @@ public static class MenuNavigation
             return ordered[(position + (horizontal > 0 ? 1 : ordered.Length - 1)) % ordered.Length];
         }
         Vector2 origin = positions[selected];
-        int direction = vertical;
         int best = -1;
         float bestVertical = float.PositiveInfinity;
         float bestHorizontal = float.PositiveInfinity;
@@ -93,7 +92,7 @@ public static class MenuNavigation
         {
             if (index == selected) continue;
             Vector2 delta = positions[index] - origin;
-            float directedDistance = delta.Y * direction;
+            float directedDistance = delta.Y * vertical;
             float horizontalDistance = MathF.Abs(delta.X);
             // Candidates at most 1 unit away in the chosen direction are ignored. Ties on distance
             // go to the horizontally closest item.
@@ -111,7 +110,7 @@ public static class MenuNavigation
         for (int index = 0; index < positions.Count; index++)
         {
             Vector2 position = positions[index];
-            float directedDistance = position.Y * direction;
+            float directedDistance = position.Y * vertical;
             float horizontalDistance = MathF.Abs(position.X - origin.X);
             if (directedDistance > bestVertical ||
                 directedDistance == bestVertical && horizontalDistance >= bestHorizontal) continue;
