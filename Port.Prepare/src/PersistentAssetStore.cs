@@ -184,7 +184,7 @@ public sealed class PersistentAssetStore(string assetDirectory,string saveDirect
     /// backslash or colon, so entries cannot escape the set directory.
     /// </summary>
     private static bool Safe(string path)=>path.Length>0&&!Path.IsPathRooted(path)&&path.Split('/').All(part=>part.Length>0&&part is not "."and not".."&&!part.Contains('\\')&&!part.Contains(':'));
-    private static string? ReadNormalKind(string art){var file=Path.Combine(art,"normal-source.json");if(!File.Exists(file))return null;using var document=JsonDocument.Parse(File.ReadAllText(file));var kind=document.RootElement.GetProperty("kind").GetString();return kind;}
+    private static string? ReadNormalKind(string art){var file=Path.Combine(art,"normal-source.json");if(!File.Exists(file))return null;using var document=JsonDocument.Parse(File.ReadAllText(file));return document.RootElement.GetProperty("kind").GetString();}
     private static string Hash(string file){using var stream=File.OpenRead(file);return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();}
     private static void CopyTree(string source,string target,CancellationToken token)
     {
