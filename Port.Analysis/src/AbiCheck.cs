@@ -100,7 +100,7 @@ internal static class AbiCheck
             var name = md.GetString(member.Name); var parent = n.Entity(member.Parent); var kind = member.GetKind(); var signature = n.MemberSignature(member); var exactSig = exact.Member(member);
             // This one member is flagged for a behaviour rewrite even when its signature resolves.
             // That also forces validation to fail through semanticLimitations.
-            var signatureOnly = parent == "System.IO.IsolatedStorage.IsolatedStorageFile" && name == "GetUserStoreForApplication";
+            var rewriteRequired = parent == "System.IO.IsolatedStorage.IsolatedStorageFile" && name == "GetUserStoreForApplication";
             var parentResult = ParentResolution(member.Parent, md, n, sourceTypeRefs, sourceDefinitions, typeResults);
             // A TypeSpec parent ending in "[,]" is a rank-two array. Its members are
             // runtime-provided and checked by shape instead of by target lookup.
@@ -144,8 +144,8 @@ internal static class AbiCheck
                 inheritedMembers.Count == 0 ? "No target member with this name and kind" : "Target member name exists, but full signature differs";
             // Only the first 12 inherited candidates are written, to bound report size.
             return new { token, parent, name, kind = kind.ToString(), signature, exactSignature = exactSig, category = arrayIntrinsic is true ? ".NET runtime" : status == "verified" ? parentResult.Category : status == "internal" ? "internal" : "unresolved", status, targetAssembly = arrayIntrinsic is true ? "System.Private.CoreLib" : match?.Assembly.Name, targetType = arrayIntrinsic is true ? parent : match?.Name, accessorPairFound, inheritedMembers = inheritedMembers.Take(12).ToArray(), reason,
-                semanticStatus = signatureOnly ? "rewrite-required" : "signature-only",
-                proposedTarget = signatureOnly ? "Port.Bridge desktop save service" : status != "unresolved" ? null : arrayIntrinsic is false ? "runtime adaptation" : parentResult.ProposedTarget ?? (parentResult.Category == "FNA" ? "Port.Bridge or guarded rewrite" : "runtime adaptation") };
+                semanticStatus = rewriteRequired ? "rewrite-required" : "signature-only",
+                proposedTarget = rewriteRequired ? "Port.Bridge desktop save service" : status != "unresolved" ? null : arrayIntrinsic is false ? "runtime adaptation" : parentResult.ProposedTarget ?? (parentResult.Category == "FNA" ? "Port.Bridge or guarded rewrite" : "runtime adaptation") };
         }).ToArray();
         var inheritance = md.TypeDefinitions.Select(h =>
         {
