@@ -315,7 +315,7 @@ internal static class AbiCheck
         var seen = new HashSet<string>(StringComparer.Ordinal);
         // seen stops the walk on a repeated type, so a cyclic base chain cannot loop forever. It
         // ends when FindBase returns null.
-        for (var current = start as TargetType; current is not null && seen.Add(current.Assembly.Name + ":" + current.Name); current = catalog.FindBase(current)) yield return current;
+        for (var current = start; current is not null && seen.Add(current.Assembly.Name + ":" + current.Name); current = catalog.FindBase(current)) yield return current;
     }
 
     private static bool VerifyArrayIntrinsic(MemberReference member, MetadataReader reader, MetadataNames names, string parent)
