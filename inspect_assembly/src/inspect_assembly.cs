@@ -54,9 +54,9 @@ foreach (var handle in md.AssemblyReferences)
 }
 
 Console.WriteLine("External type references by assembly:");
-// Grouping by Label means nested types are listed under their outermost owner's assembly; groups
+// Grouping by ScopeName means nested types are listed under their outermost owner's assembly; groups
 // are sorted ordinally by that name.
-foreach (var group in md.TypeReferences.Select(handle => md.GetTypeReference(handle)).GroupBy(type => Label(md, type.ResolutionScope)).OrderBy(group => group.Key))
+foreach (var group in md.TypeReferences.Select(handle => md.GetTypeReference(handle)).GroupBy(type => ScopeName(md, type.ResolutionScope)).OrderBy(group => group.Key))
 {
     Console.WriteLine($"  {group.Key} ({group.Count()} types)");
     foreach (var type in group.OrderBy(type => md.GetString(type.Namespace)).ThenBy(type => md.GetString(type.Name)))
@@ -77,8 +77,8 @@ if (args.Length == 2)
         // Only references whose resolving assembly name starts with the XNA framework prefix are
         // checked. Matching is by full name text alone, so nested types are compared as
         // "Namespace.Name" of the inner type and may show as missing.
-        if (Label(md, type.ResolutionScope).StartsWith("Microsoft.Xna.Framework") && !types.Contains(md.GetString(type.Namespace) + "." + md.GetString(type.Name)))
-            Console.WriteLine($"  {Label(md, type.ResolutionScope)}: {md.GetString(type.Namespace)}.{md.GetString(type.Name)}");
+        if (ScopeName(md, type.ResolutionScope).StartsWith("Microsoft.Xna.Framework") && !types.Contains(md.GetString(type.Namespace) + "." + md.GetString(type.Name)))
+            Console.WriteLine($"  {ScopeName(md, type.ResolutionScope)}: {md.GetString(type.Namespace)}.{md.GetString(type.Name)}");
     }
 }
 return 0;
@@ -86,10 +86,10 @@ return 0;
 // Names the assembly or module a type reference resolves to. A nested type's scope is its
 // enclosing TypeReference, so recursion walks outward until it reaches an assembly or module. Any
 // other scope kind, such as the current module, is labelled with the handle kind's name.
-static string Label(MetadataReader md, EntityHandle handle) => handle.Kind switch
+static string ScopeName(MetadataReader md, EntityHandle handle) => handle.Kind switch
 {
     HandleKind.ModuleReference => md.GetString(md.GetModuleReference((ModuleReferenceHandle)handle).Name),
-    HandleKind.TypeReference => Label(md, md.GetTypeReference((TypeReferenceHandle)handle).ResolutionScope),
+    HandleKind.TypeReference => ScopeName(md, md.GetTypeReference((TypeReferenceHandle)handle).ResolutionScope),
     HandleKind.AssemblyReference => md.GetString(md.GetAssemblyReference((AssemblyReferenceHandle)handle).Name),
     _ => handle.Kind.ToString()
 };
