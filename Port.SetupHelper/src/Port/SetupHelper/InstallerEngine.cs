@@ -46,10 +46,10 @@ internal static class InstallerEngine
             // Paths are compared case-insensitively, so "a.dll" and "A.dll" count as duplicates
             // and are rejected.
             if (!SafeRelative(row.Path) || !seen.Add(row.Path)) throw new InvalidDataException("Invalid manifest path: " + row.Path);
-            var p = Path.GetFullPath(Path.Combine(root, row.Path.Replace('/', Path.DirectorySeparatorChar)));
+            var fullPath = Path.GetFullPath(Path.Combine(root, row.Path.Replace('/', Path.DirectorySeparatorChar)));
             // The prefix check includes the trailing separator, so a sibling such as "Game2" is
             // not taken as inside "Game"; a row must also match its manifest size and SHA-256.
-            if (!p.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(p) || new FileInfo(p).Length != row.Bytes || Hash(p) != row.Sha256)
+            if (!fullPath.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(fullPath) || new FileInfo(fullPath).Length != row.Bytes || Hash(fullPath) != row.Sha256)
                 throw new InvalidDataException("Installed file failed verification: " + row.Path);
             progress?.Invoke(++completed, manifest.Files.Length + 1);
         }
@@ -167,8 +167,7 @@ internal static class InstallerEngine
                 var outputs = manifest.RootElement.GetProperty("Outputs").EnumerateArray().ToArray();
                 for (int index = 0; index < outputs.Length; index++)
                 {
-                    var output = outputs[index];
-                    var relative = output.GetProperty("Path").GetString()!;
+                    var relative = outputs[index].GetProperty("Path").GetString()!;
                     if (!SafeRelative(relative)) throw new InvalidDataException("Unsafe prepared content path.");
                     var source = Path.Combine(target, relative.Replace('/', Path.DirectorySeparatorChar));
                     var temporary = Path.Combine(stage, relative.Replace('/', Path.DirectorySeparatorChar));
