@@ -66,9 +66,9 @@ public static class AssetSessionCoordinator
             cancellationToken.ThrowIfCancellationRequested();
             // The game returning false ends the loop; true offers the import step again.
             if (!await runGame(active, cancellationToken)) return;
-            var changed = await AssetImportFlow.RunAsync(store, picker, view, cancellationToken);
+            var outcome = await AssetImportFlow.RunAsync(store, picker, view, cancellationToken);
             // A flow that yields no set keeps the previous one so the next session can still run.
-            active = changed.Active ?? active;
+            active = outcome.Active ?? active;
         }
     }
 }
