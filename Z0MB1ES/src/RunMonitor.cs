@@ -242,9 +242,9 @@ sealed class RunMonitor : DrawableGameComponent {
         var earned = gamer.EndGetAchievements(gamer.BeginGetAchievements(null, null));
         Console.WriteLine(
           $"RUN_SERVICE_ACHIEVEMENTS count={earned.Count} earned={Enumerable.Range(0, earned.Count).Count(index => earned[index].IsEarned)}");
-        var playerType = gameType.GetField("player",
+        var player = gameType.GetField("player",
           BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null);
-        var settings = playerType?.GetType().GetField("settings")?.GetValue(playerType);
+        var settings = player?.GetType().GetField("settings")?.GetValue(player);
         var music = (bool?)settings?.GetType().GetField("bgm")?.GetValue(settings);
         Console.WriteLine($"RUN_SERVICE_SETTINGS bgm={music}");
       }
