@@ -32,10 +32,10 @@ internal sealed class LinuxImportView(bool optionalArt) : IGameFilePicker, IAsse
 			if (!await Question("Import the supported phone XAP to start playing?", "Choose XAP", token)) return null;
 			// With no artwork importer, only the phone package is offered.
 			if (!optionalArt) return new(true, false, null, false);
-			string? first = await Question("Add optional I MAED artwork now?", "Add artwork", token)
+			string? normalKind = await Question("Add optional I MAED artwork now?", "Add artwork", token)
 				? await ChooseNormalKind(token) : null;
 			bool vikingArt = await Question("Add optional Time Viking artwork now?", "Add artwork", token);
-			return new(true, first is not null, first, vikingArt);
+			return new(true, normalKind is not null, normalKind, vikingArt);
 		}
 		// Every box starts unchecked; an empty selection is treated like cancel.
 		string? selected = await Dialog(token, "--list", "--checklist", "--title=Reimport assets",
