@@ -36,8 +36,8 @@ internal static class MacHost
                 // Prepends the program folder so the game loads the bundled dylibs; if the
                 // variable was unset this leaves a trailing colon.
                 psi.Environment["DYLD_LIBRARY_PATH"] = program + ":" + Environment.GetEnvironmentVariable("DYLD_LIBRARY_PATH");
-                foreach (var a in new[] { "--run-managed", active.DllPath, "--content", active.ContentRoot, "--save-dir", saveRoot, "--pictures-dir", pictureRoot, "--art-store", active.ArtRoot })
-                    psi.ArgumentList.Add(a);
+                foreach (var argument in new[] { "--run-managed", active.DllPath, "--content", active.ContentRoot, "--save-dir", saveRoot, "--pictures-dir", pictureRoot, "--art-store", active.ArtRoot })
+                    psi.ArgumentList.Add(argument);
                 using var process = Process.Start(psi) ?? throw new IOException("Could not start the game.");
                 await process.WaitForExitAsync(token);
                 // Exit code 10 is returned as true to the coordinator and 0 as false; any other
