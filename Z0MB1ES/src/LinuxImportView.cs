@@ -21,7 +21,7 @@ internal sealed class LinuxImportView(bool optionalArt) : IGameFilePicker, IAsse
 			// button flips it.
 			return answer switch {
 				null => null,
-				"" => (bool?)enabled,
+				"" => enabled,
 				var value when value == changeChoice => !enabled,
 				_ => throw new IOException("Unexpected flashing lights warning response.")
 			};
