@@ -21,7 +21,7 @@ internal sealed class LinuxGameHostAdapter : IGameHostAdapter {
 		DesktopPictures.Configure(paths.PictureDirectory, managePhotos: false);
 		// The picker blocks the calling thread until zenity exits and returns at most 256 paths.
 		DesktopPictures.PhotoSelectionRequested = () => new LinuxPhotoPicker()
-			.PickPhotosAsync(256, CancellationToken.None)
+			.PickPhotosAsync(DesktopPictures.MaximumPictures, CancellationToken.None)
 			.GetAwaiter().GetResult();
 		PlayerIdentity.Configure(DesktopStorage.SaveDirectory);
 	}

@@ -16,7 +16,7 @@ internal sealed class MacGameHostAdapter : Port.Host.IGameHostAdapter
         Port.Hooks.DesktopPictures.Configure(paths.PictureDirectory);
         // The game's photo request is synchronous, so the async picker is blocked on here; at most
         // 256 paths are returned.
-        Port.Hooks.DesktopPictures.PhotoSelectionRequested = () => new MacPhotoPicker(paths.ProgramDirectory).PickPhotosAsync(256, CancellationToken.None).GetAwaiter().GetResult();
+        Port.Hooks.DesktopPictures.PhotoSelectionRequested = () => new MacPhotoPicker(paths.ProgramDirectory).PickPhotosAsync(Port.Hooks.DesktopPictures.MaximumPictures, CancellationToken.None).GetAwaiter().GetResult();
         // Reads the save directory back from DesktopStorage, so it must run after
         // DesktopStorage.Configure.
         Port.Bridge.PlayerIdentity.Configure(Port.Hooks.DesktopStorage.SaveDirectory);
