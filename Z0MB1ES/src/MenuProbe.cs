@@ -170,13 +170,13 @@ internal sealed class MenuProbe(Microsoft.Xna.Framework.Game game, Type gameType
             // Seventeen characters are typed, one more than allowed. The field must keep 16 and
             // show a trailing "_" cursor while editing.
             for (var index = 0; index < 17; index++) onTextInput.Invoke(null, ['A']);
-            if ((string)gameplayItems.GetValue(1)!.GetType().GetField("text", Instance)!.GetValue(gameplayItems.GetValue(1))! != "  " + new string('A', 16) + "_")
+            if ((string)gameplayItems.GetValue(1)!.GetType().GetField("text", Instance)!.GetValue(gameplayItems.GetValue(1))! != "  " + new string('A', PlayerIdentity.MaxLength) + "_")
                 throw new InvalidOperationException("Player Name did not enforce the 16-character limit.");
             // A carriage return commits the edit; DesktopDisplay.Update then refreshes the shown
             // name, which is checked against gamerName.
             onTextInput.Invoke(null, ['\r']);
             DesktopDisplay.Update();
-            var expectedName = new string('A', 16);
+            var expectedName = new string('A', PlayerIdentity.MaxLength);
             var gamerName = ((StringBuilder?)game.GetType().GetField("gamerName", Static)!.GetValue(null));
             if (PlayerIdentity.Name != expectedName || gamerName?.ToString() != expectedName) throw new InvalidOperationException("Software Return did not save and immediately refresh the displayed player name.");
             // Reloading from the save directory shows that the name was written to disk, not only
@@ -320,7 +320,7 @@ internal sealed class MenuProbe(Microsoft.Xna.Framework.Game game, Type gameType
                     throw new InvalidOperationException("Borderless preset did not change the render resolution within the desktop backbuffer.");
             }
             // Back to a 600×360 window, the smallest scene, for the label-fit check below.
-            if (!DesktopDisplay.ApplyForProbe("Windowed", 600, 360)) throw new InvalidOperationException("Display size did not restore.");
+            if (!DesktopDisplay.ApplyForProbe("Windowed", DesktopDisplay.LogicalWidth, DesktopDisplay.LogicalHeight)) throw new InvalidOperationException("Display size did not restore.");
             var widthMethod = game.GetType().Assembly.GetType("IMAK3Z0MB1EGAEM.Text", true)!.GetMethod("GetStringWidth", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, [typeof(string)])!;
             var scale = (float)game.GetType().GetField("MENUSCALE", Static)!.GetValue(null)!;
             var position = (Vector2)resolutionRow.GetType().GetField("loc", Instance)!.GetValue(resolutionRow)!;

@@ -55,7 +55,7 @@ internal static class RunSession {
                 if (++index < args.Length) {
                     string[] parts = args[index].Split('x');
                     // Sizes below 600x360 are rejected.
-                    if (parts.Length != 2 || !int.TryParse(parts[0], out int width) || !int.TryParse(parts[1], out int height) || width < 600 || height < 360) {
+                    if (parts.Length != 2 || !int.TryParse(parts[0], out int width) || !int.TryParse(parts[1], out int height) || width < DesktopDisplay.LogicalWidth || height < DesktopDisplay.LogicalHeight) {
                         Console.Error.WriteLine("RUN_FAIL --probe-resize expects WIDTHxHEIGHT, at least 600x360");
                         return 2;
                     }
