@@ -19,13 +19,13 @@ public static partial class GameplayPatcher
 	/// </summary>
 	private static void VerifyRunRestart(ModuleDefinition module)
 	{
-		MethodDefinition restartStart = module.Types.Single(type => type.FullName == "IMAK3Z0MB1EGAEM.ZombieGame").Methods.Single(method => method.Name == "Play" && method.Parameters.Count == 1);
-		MethodDefinition restartConfirm = module.Types.Single(type => type.FullName == "Viking_x86.VikingGame").Methods.Single(method => method.Name == "Play" && method.Parameters.Count == 0);
-		string[] restartCalls = restartStart.Body.Instructions.Take(25).Select(instruction => instruction.Operand).OfType<MethodReference>().Select(method => method.FullName).ToArray();
-		string[] confirmCalls = restartConfirm.Body.Instructions.Take(10).Select(instruction => instruction.Operand).OfType<MethodReference>().Select(method => method.FullName).ToArray();
+		MethodDefinition zombiePlay = module.Types.Single(type => type.FullName == "IMAK3Z0MB1EGAEM.ZombieGame").Methods.Single(method => method.Name == "Play" && method.Parameters.Count == 1);
+		MethodDefinition vikingPlay = module.Types.Single(type => type.FullName == "Viking_x86.VikingGame").Methods.Single(method => method.Name == "Play" && method.Parameters.Count == 0);
+		string[] zombiePlayCalls = zombiePlay.Body.Instructions.Take(25).Select(instruction => instruction.Operand).OfType<MethodReference>().Select(method => method.FullName).ToArray();
+		string[] vikingPlayCalls = vikingPlay.Body.Instructions.Take(10).Select(instruction => instruction.Operand).OfType<MethodReference>().Select(method => method.FullName).ToArray();
 		// The restart must read the static time and then timeMgr as its second and third
 		// instructions, before the managers are reinitialised and the map is reread.
-		if (restartStart.Body.Instructions[1].Operand is not FieldReference { Name: "time" } || restartStart.Body.Instructions[2].Operand is not FieldReference { Name: "timeMgr" } || !restartCalls.Any(call => call.Contains("CharMan::Init()")) || !restartCalls.Any(call => call.Contains("ParticleMan::Init()")) || !restartCalls.Any(call => call.Contains("MapMan::Init()")) || !restartCalls.Any(call => call.Contains("MapMan::ReadMap(")) || !restartCalls.Any(call => call.Contains("EndlessUpdate::.ctor()")) || restartConfirm.Body.Instructions[0].Operand is not FieldReference { Name: "timeMgr" } || !confirmCalls.Any(call => call.Contains("VikingTimeMgr::.ctor()")) || !confirmCalls.Any(call => call.Contains("SpawnMgr::.ctor()")))
+		if (zombiePlay.Body.Instructions[1].Operand is not FieldReference { Name: "time" } || zombiePlay.Body.Instructions[2].Operand is not FieldReference { Name: "timeMgr" } || !zombiePlayCalls.Any(call => call.Contains("CharMan::Init()")) || !zombiePlayCalls.Any(call => call.Contains("ParticleMan::Init()")) || !zombiePlayCalls.Any(call => call.Contains("MapMan::Init()")) || !zombiePlayCalls.Any(call => call.Contains("MapMan::ReadMap(")) || !zombiePlayCalls.Any(call => call.Contains("EndlessUpdate::.ctor()")) || vikingPlay.Body.Instructions[0].Operand is not FieldReference { Name: "timeMgr" } || !vikingPlayCalls.Any(call => call.Contains("VikingTimeMgr::.ctor()")) || !vikingPlayCalls.Any(call => call.Contains("SpawnMgr::.ctor()")))
 			throw new PreparationException("Run restart postcondition failed.");
 		Instruction[] endCleanup = module.Types.Single(type => type.FullName == "IMAK3Z0MB1EGAEM.menu.EndGameYouSure").Methods.Single(method => method.Name == "Click" && method.Parameters.Count == 1).Body.Instructions.Take(20).ToArray();
 		// Ending a run must stop the music, store playMode exactly twice and the static time
@@ -73,7 +73,7 @@ public static partial class GameplayPatcher
 	internal static void Prepend(MethodDefinition method, params Instruction[] instructions)
 	{
 		ILProcessor il = method.Body.GetILProcessor();
-		Mono.Cecil.Cil.Instruction start = method.Body.Instructions[0];
-		foreach (Mono.Cecil.Cil.Instruction instruction in instructions) il.InsertBefore(start, instruction);
+		Instruction start = method.Body.Instructions[0];
+		foreach (Instruction instruction in instructions) il.InsertBefore(start, instruction);
 	}
 }

@@ -22,8 +22,8 @@ namespace Port.Prepare
             var music = module.Types.Single(type => type.FullName == "IMAK3Z0MB1EGAEM.audio.Music");
             var endGame = module.Types.Single(type => type.FullName == "IMAK3Z0MB1EGAEM.menu.EndGameYouSure");
             var baseTimeMgr = module.Types.Single(type => type.FullName == "IMAK3Z0MB1EGAEM.director.BaseTimeMgr");
-            var longPlay = zombieGame.Methods.Single(method => method.Name == "Play" && method.Parameters.Count == 1);
-            var shortPlay = vikingGame.Methods.Single(method => method.Name == "Play" && method.Parameters.Count == 0);
+            var zombiePlay = zombieGame.Methods.Single(method => method.Name == "Play" && method.Parameters.Count == 1);
+            var vikingPlay = vikingGame.Methods.Single(method => method.Name == "Play" && method.Parameters.Count == 0);
             var backClick = endGame.Methods.Single(method => method.Name == "Click" && method.Parameters.Count == 1);
             // Each helper uses Single, so a missing or duplicated member throws and stops
             // preparation rather than patching the wrong target.
@@ -33,10 +33,10 @@ namespace Port.Prepare
             // Refuses to patch unless the metadata tokens and first opcodes match the build these
             // injected sequences were written against; on any other build the branch targets and
             // stack shapes below could be wrong.
-            if (longPlay.MetadataToken.ToInt32() != 0x0600000D ||
-                shortPlay.MetadataToken.ToInt32() != 0x0600002F ||
-                longPlay.Body.Instructions[0].OpCode != OpCodes.Ldc_I4_0 ||
-                shortPlay.Body.Instructions[0].OpCode != OpCodes.Ldarg_0 ||
+            if (zombiePlay.MetadataToken.ToInt32() != 0x0600000D ||
+                vikingPlay.MetadataToken.ToInt32() != 0x0600002F ||
+                zombiePlay.Body.Instructions[0].OpCode != OpCodes.Ldc_I4_0 ||
+                vikingPlay.Body.Instructions[0].OpCode != OpCodes.Ldarg_0 ||
                 backClick.Body.Instructions[0].OpCode != OpCodes.Ldarg_1)
                 throw new PreparationException("Run restart Play anchors differ from the supported game.");
             var particleInit = Method(particleMan, "Init");
@@ -61,11 +61,11 @@ namespace Port.Prepare
             // Takes the two-float Vector2 constructor reference already imported in
             // ThreadedLoadEndless, so the injected Newobj can build one without importing a new
             // reference.
-            var mapSize = (MethodReference)zombieGame.Methods.Single(method => method.Name == "ThreadedLoadEndless").Body.Instructions.Single(instruction => instruction.OpCode == OpCodes.Newobj && instruction.Operand is MethodReference constructor && constructor.DeclaringType.FullName == "Microsoft.Xna.Framework.Vector2" && constructor.Parameters.Count == 2).Operand;
+            var vector2Ctor = (MethodReference)zombieGame.Methods.Single(method => method.Name == "ThreadedLoadEndless").Body.Instructions.Single(instruction => instruction.OpCode == OpCodes.Newobj && instruction.Operand is MethodReference constructor && constructor.DeclaringType.FullName == "Microsoft.Xna.Framework.Vector2" && constructor.Parameters.Count == 2).Operand;
             // Resets time, puts a new ZombieTimeMgr in timeMgr slot 0, and reruns the character,
             // particle and map Init methods before the original Play body runs. Init is called
             // before monsterCount is zeroed, so the zero is set last.
-            Prepend(longPlay,
+            Prepend(zombiePlay,
                 Instruction.Create(OpCodes.Ldc_I4_0),
                 Instruction.Create(OpCodes.Stsfld, Field(timeMgr, "time")),
                 Instruction.Create(OpCodes.Ldsfld, Field(timeMgr, "timeMgr")),
@@ -78,10 +78,10 @@ namespace Port.Prepare
                 Instruction.Create(OpCodes.Stsfld, Field(charMan, "monsterCount")),
                 Instruction.Create(OpCodes.Call, mapInit),
                 Instruction.Create(OpCodes.Ldarg_1),
-                Instruction.Create(OpCodes.Brfalse, longPlay.Body.Instructions[0]),
+                Instruction.Create(OpCodes.Brfalse, zombiePlay.Body.Instructions[0]),
                 Instruction.Create(OpCodes.Ldc_R4, 3686.4001f),
                 Instruction.Create(OpCodes.Ldc_R4, 2764.8f),
-                Instruction.Create(OpCodes.Newobj, mapSize),
+                Instruction.Create(OpCodes.Newobj, vector2Ctor),
                 Instruction.Create(OpCodes.Stsfld, Field(mapMan, "mapSize")),
                 Instruction.Create(OpCodes.Ldarg_0),
                 Instruction.Create(OpCodes.Ldfld, Field(zombieGame, "Content")),
@@ -91,7 +91,7 @@ namespace Port.Prepare
             var spawnManType = module.Types.Single(type => type.FullName == "Viking_x86.vikinggame.SpawnMgr");
             // Puts a new VikingTimeMgr in timeMgr slot 1, gives the game a new SpawnMgr and sets
             // initFrame to 1, before the original Play body runs.
-            Prepend(shortPlay,
+            Prepend(vikingPlay,
                 Instruction.Create(OpCodes.Ldsfld, Field(timeMgr, "timeMgr")),
                 Instruction.Create(OpCodes.Ldc_I4_1),
                 Instruction.Create(OpCodes.Newobj, Ctor(vikingTimeMgr)),
