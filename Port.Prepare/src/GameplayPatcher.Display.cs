@@ -166,7 +166,7 @@ public static partial class GameplayPatcher
   /// </summary>
   private static void PatchSpriteBatches(ModuleDefinition module, ModuleDefinition hooks)
   {
-    var sprites = hooks.Types.Single(type => type.FullName == "Port.Hooks.DesktopDisplay");
+    var display = hooks.Types.Single(type => type.FullName == "Port.Hooks.DesktopDisplay");
     var patched = 0;
     foreach (var method in AllTypes(module.Types).SelectMany(type => type.Methods)
       .Where(method => method.HasBody))
@@ -178,7 +178,7 @@ public static partial class GameplayPatcher
           continue;
         // The overload is matched by parameter type full names. A Begin overload without a
         // matching hook stops preparation rather than being left unpatched.
-        var replacement = sprites.Methods.SingleOrDefault(candidate =>
+        var replacement = display.Methods.SingleOrDefault(candidate =>
           candidate.Name == "Begin" && candidate.IsStatic
           && candidate.Parameters.Count == call.Parameters.Count + 1
           && candidate.Parameters[0].ParameterType.FullName == call.DeclaringType.FullName

@@ -22,15 +22,15 @@ public static partial class GameplayPatcher
         MethodReference Target(string name) => module.ImportReference(visuals.Methods.Single(method => method.Name == name && method.IsStatic));
         // The method is found by metadata token, so a different build of the game assembly makes
         // Single throw instead of patching the wrong method.
-        MethodDefinition item = module.Types.Single(type => type.FullName == "ZombiesWP7.menu.MenuItem").Methods.Single(method => method.MetadataToken.ToInt32() == 0x06000103);
+        MethodDefinition itemDraw = module.Types.Single(type => type.FullName == "ZombiesWP7.menu.MenuItem").Methods.Single(method => method.MetadataToken.ToInt32() == 0x06000103);
         foreach (int offset in new[] { 199, 371 })
         {
-            Instruction anchor = item.Body.Instructions.SingleOrDefault(item => item.Offset == offset);
+            Instruction anchor = itemDraw.Body.Instructions.SingleOrDefault(item => item.Offset == offset);
             // The Ldc_I4_2 that follows is checked too, so only the two focus colours built just
             // before that constant are changed.
             if (anchor?.OpCode != OpCodes.Newobj || anchor.Operand is not MethodReference constructor || constructor.FullName != "System.Void Microsoft.Xna.Framework.Color::.ctor(System.Single,System.Single,System.Single,System.Single)" || anchor.Next?.OpCode != OpCodes.Ldc_I4_2)
                 throw new PreparationException($"Menu item focus color anchor differs at IL_{offset:x4}.");
-            ILProcessor il = item.Body.GetILProcessor();
+            ILProcessor il = itemDraw.Body.GetILProcessor();
             // The anchor is checked before any insertion, so the offsets still match the
             // unmodified method body; Cecil keeps the old offsets until the module is written.
             il.InsertAfter(anchor, il.Create(OpCodes.Ldarg_0));
@@ -62,13 +62,13 @@ public static partial class GameplayPatcher
             }
         }
 
-        MethodDefinition menu = module.Types.Single(type => type.FullName == "IMAK3Z0MB1EGAEM.map.MapMan").Methods.Single(method => method.MetadataToken.ToInt32() == 0x06000097);
-        Instruction? ordinary = menu.Body.Instructions.SingleOrDefault(item => item.Offset == 77);
+        MethodDefinition mapLightText = module.Types.Single(type => type.FullName == "IMAK3Z0MB1EGAEM.map.MapMan").Methods.Single(method => method.MetadataToken.ToInt32() == 0x06000097);
+        Instruction? ordinary = mapLightText.Body.Instructions.SingleOrDefault(item => item.Offset == 77);
         // Ldloc_0 followed by Ldc_I4_2 marks the text colour load; Steady receives that value and
         // returns the colour that is drawn.
         if (ordinary?.OpCode != OpCodes.Ldloc_0 || ordinary.Next?.OpCode != OpCodes.Ldc_I4_2)
             throw new PreparationException("Map light text color anchor differs.");
-        menu.Body.GetILProcessor().InsertAfter(ordinary, menu.Body.GetILProcessor().Create(OpCodes.Call, module.ImportReference(visuals.Methods.Single(method => method.Name == "Steady"))));
+        mapLightText.Body.GetILProcessor().InsertAfter(ordinary, mapLightText.Body.GetILProcessor().Create(OpCodes.Call, module.ImportReference(visuals.Methods.Single(method => method.Name == "Steady"))));
         MethodDefinition painter = module.Types.Single(type => type.FullName == "IMAK3Z0MB1EGAEM.map.MapMan").Methods.Single(method => method.MetadataToken.ToInt32() == 0x06000093);
         MethodReference steadyMetal = module.ImportReference(visuals.Methods.Single(method => method.Name == "SteadyMetalBeat"));
         foreach (int offset in new[] { 1251, 1265, 1282, 1299, 1318, 1521 })

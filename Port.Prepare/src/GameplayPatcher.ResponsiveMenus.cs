@@ -110,14 +110,14 @@ public static partial class GameplayPatcher
         // (Vector2, float) arguments as GetRealLoc.
         foreach (var anchor in getRealLoc) anchor.Operand = Target("EndlessCullWorld");
 
-        var vikingGame = module.Types.Single(type => type.FullName == "Viking_x86.VikingGame").Methods.Single(method => method.Name == "Update");
-        var zoomLoad = vikingGame.Body.Instructions.Single(item => item.Offset == 424);
-        var normalisedZoom = vikingGame.Body.Instructions.Single(item => item.Offset == 396);
+        var vikingUpdate = module.Types.Single(type => type.FullName == "Viking_x86.VikingGame").Methods.Single(method => method.Name == "Update");
+        var zoomLoad = vikingUpdate.Body.Instructions.Single(item => item.Offset == 424);
+        var normalisedZoom = vikingUpdate.Body.Instructions.Single(item => item.Offset == 396);
         // Both anchors must load VScroll.zoom. The later one is reused as the field reference for
         // the reload below.
         if (zoomLoad.OpCode != OpCodes.Ldsfld || zoomLoad.Operand is not FieldReference { FullName: "System.Single Viking_x86.VScroll::zoom" } zoomField ||
             normalisedZoom.OpCode != OpCodes.Ldsfld || normalisedZoom.Operand is not FieldReference { FullName: "System.Single Viking_x86.VScroll::zoom" }) throw new PreparationException("Viking portrait camera anchors differ.");
-        var il = vikingGame.Body.GetILProcessor();
+        var il = vikingUpdate.Body.GetILProcessor();
         // The zoom value read at 396 is passed through VikingLandscapeZoom before its original
         // use.
         il.InsertAfter(normalisedZoom, Instruction.Create(OpCodes.Call, Target("VikingLandscapeZoom")));
