@@ -28,7 +28,7 @@ internal static class AbiCheck
         // 2 and 4.
         if (args.Length != 8 && !hasBridge || args[0] != "--inventory" || args[2] != "--dll" || args[4] != "--fna" || (args.Length == 8 && args[6] != "--output"))
         {
-            Console.Error.WriteLine("Usage: abi_check --inventory <Prompt1.json> --dll <original.dll> --fna <pinned FNA.dll> [--bridge <Port.Bridge.dll>] --output <report.json>"); return 2;
+            Console.Error.WriteLine("Usage: abi_check --inventory <inventory.json> --dll <original.dll> --fna <pinned FNA.dll> [--bridge <Port.Bridge.dll>] --output <report.json>"); return 2;
         }
         // Only the listed exception types become exit code 1 with a message. Any other exception
         // propagates out of Run.
@@ -52,7 +52,7 @@ internal static class AbiCheck
         using var inventoryDoc = JsonDocument.Parse(File.ReadAllText(inventoryPath)); var inventory = inventoryDoc.RootElement;
         // The inventory must describe the exact DLL just hashed and the same version id and xap
         // hash as the config. Otherwise every token it lists could belong to a different build.
-        if (inventory.GetProperty("schemaVersion").GetInt32() != 1 || inventory.GetProperty("supportedVersion").GetString() != expected.GetProperty("id").GetString() || inventory.GetProperty("input").GetProperty("dllSha256").GetString() != originalActual || inventory.GetProperty("input").GetProperty("xapSha256").GetString() != expected.GetProperty("xapSha256").GetString()) throw new InvalidDataException("Prompt 1 inventory does not identify the verified original DLL");
+        if (inventory.GetProperty("schemaVersion").GetInt32() != 1 || inventory.GetProperty("supportedVersion").GetString() != expected.GetProperty("id").GetString() || inventory.GetProperty("input").GetProperty("dllSha256").GetString() != originalActual || inventory.GetProperty("input").GetProperty("xapSha256").GetString() != expected.GetProperty("xapSha256").GetString()) throw new InvalidDataException("Inventory does not identify the verified original DLL");
         // The PE is read from the bytes already hashed rather than reopened. This means the
         // metadata checked is the same content whose hash passed.
         using var peReader = new PEReader(new MemoryStream(dllBytes, writable: false));
@@ -410,7 +410,7 @@ internal static class AbiCheck
             // SetEquals ignores repeats, so duplicates are rejected separately. Each token must
             // appear exactly once.
             if (actual.Distinct().Count() != actual.Length || !actual.ToHashSet().SetEquals(expected))
-                throw new InvalidDataException($"Prompt 1 inventory {name} token coverage differs from original metadata");
+                throw new InvalidDataException($"Inventory {name} token coverage differs from original metadata");
         }
         TokenCoverage(root.GetProperty("assemblyRefs"), md.AssemblyReferences.Select(h => MetadataTokens.GetToken(h)), "assemblyRefs");
         TokenCoverage(root.GetProperty("typeRefs"), md.TypeReferences.Select(h => MetadataTokens.GetToken(h)), "typeRefs");
@@ -423,7 +423,7 @@ internal static class AbiCheck
             // lowercase hex.
             if (md.GetString(a.Name) != row.GetProperty("name").GetString() || a.Version.ToString() != row.GetProperty("version").GetString() ||
                 culture != row.GetProperty("culture").GetString() || Convert.ToHexString(md.GetBlobBytes(a.PublicKeyOrToken)).ToLowerInvariant() != row.GetProperty("publicKeyOrToken").GetString())
-                throw new InvalidDataException("Prompt 1 assembly reference differs from original metadata");
+                throw new InvalidDataException("Inventory assembly reference differs from original metadata");
         }
         foreach (var row in root.GetProperty("typeRefs").EnumerateArray())
         {
@@ -432,7 +432,7 @@ internal static class AbiCheck
             // ResolveType relies on both.
             if (n.Type(MetadataTokens.TypeReferenceHandle(row.GetProperty("token").GetInt32())) != row.GetProperty("name").GetString() ||
                 n.Scope(expected.ResolutionScope) != row.GetProperty("scope").GetString())
-                throw new InvalidDataException("Prompt 1 type reference differs from original metadata");
+                throw new InvalidDataException("Inventory type reference differs from original metadata");
         }
         foreach (var row in root.GetProperty("memberRefs").EnumerateArray())
         {
@@ -441,7 +441,7 @@ internal static class AbiCheck
             // resolves what the inventory described.
             if (n.Entity(expected.Parent) != row.GetProperty("parent").GetString() || md.GetString(expected.Name) != row.GetProperty("name").GetString() ||
                 expected.GetKind().ToString() != row.GetProperty("kind").GetString() || n.MemberSignature(expected) != row.GetProperty("signature").GetString())
-                throw new InvalidDataException("Prompt 1 member reference differs from original metadata");
+                throw new InvalidDataException("Inventory member reference differs from original metadata");
         }
     }
 
@@ -450,7 +450,7 @@ internal static class AbiCheck
     internal static void RequireCount(JsonElement root, string name, int expected)
     {
         if (root.GetProperty(name).GetArrayLength() != expected)
-            throw new InvalidDataException("Prompt 1 inventory " + name + " count differs from original metadata");
+            throw new InvalidDataException("Inventory " + name + " count differs from original metadata");
     }
 
     internal static void RequireTokens(JsonElement rows, IEnumerable<int> expected, string name)
@@ -459,6 +459,6 @@ internal static class AbiCheck
         // This applies the same rule as TokenCoverage in VerifyInventory: no duplicate tokens, and
         // exactly the expected set.
         if (actual.Distinct().Count() != actual.Length || !actual.ToHashSet().SetEquals(expected))
-            throw new InvalidDataException("Prompt 1 inventory " + name + " token coverage differs from original metadata");
+            throw new InvalidDataException("Inventory " + name + " token coverage differs from original metadata");
     }
 }
